@@ -1,0 +1,51 @@
+using Plugin.BLE.Abstractions.Contracts;
+using Xamarin.Forms;
+
+namespace OBREVEL
+{
+    /// <summary>
+    /// Explicit values keep each state's number fixed; MidSpeed and LowSpeed come after Turbo
+    /// rather than next to HighSpeed.
+    /// </summary>
+    public enum IconState
+    {
+        Default = 0,
+        HighSpeed = 1,
+        Timeslot = 2,
+        Turbo = 3,
+        MidSpeed = 4,
+        LowSpeed = 5,
+    }
+
+    public partial class LevelBoxView : ContentView
+    {
+        public LevelBoxView()
+        {
+            InitializeComponent();
+            // Binds the control to itself, so its XAML can bind straight to LevelImage, LevelText
+            // and IsLocked.
+            BindingContext = this;
+        }
+
+        public static readonly BindableProperty LevelImageProperty = BindableProperty.Create(
+            propertyName: "LevelImage",
+            returnType: typeof(string),
+            declaringType: typeof(LevelBoxView),
+            defaultValue: default(string));
+
+        /// <summary>
+        /// Defaults to false, so the box starts unlocked.
+        /// </summary>
+        public static readonly BindableProperty IsLockedProperty = BindableProperty.Create(
+            propertyName: "IsLocked",
+            returnType: typeof(bool),
+            declaringType: typeof(LevelBoxView),
+            defaultValue: default(bool));
+
+        public static readonly BindableProperty LevelTextProperty = BindableProperty.Create(
+            propertyName: "LevelText",
+            returnType: typeof(string),
+            declaringType: typeof(LevelBoxView),
+            defaultValue: default(string));
+    }
+}

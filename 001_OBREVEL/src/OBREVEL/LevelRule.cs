@@ -1,0 +1,157 @@
+using System;
+using System.Reactive.Linq;
+using Microsoft.FSharp.Core;
+using Common;
+
+namespace OBREVEL
+{
+    /// <summary>
+    /// Base for a training level; Start samples both pads on a timer and hands each sample to Check
+    /// until Stop or Timeout.
+    /// </summary>
+    [Serializable]
+    [AbstractClass]
+    public abstract class LevelRule
+    {
+        internal FSharpFunc<string, Unit> log;
+        internal long startTime;
+        internal int checkInterval;
+        internal FSharpOption<IDisposable> intervalDisposable;
+        internal FSharpFunc<int, Unit> successCallback;
+        internal FSharpFunc<Unit, Unit> failCallback;
+
+        /// <summary>[Signature: OBREVEL.LevelRule：(int -&gt; unit)] </summary>
+        public FSharpFunc<int, Unit> OnSuccess
+        {
+            get
+            {
+                return successCallback;
+            }
+            set
+            {
+                successCallback = value;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：(unit -&gt; unit)] </summary>
+        public FSharpFunc<Unit, Unit> OnFailed
+        {
+            get
+            {
+                return failCallback;
+            }
+            set
+            {
+                failCallback = value;
+            }
+        }
+
+        internal FSharpFunc<int, Unit> stepCallback;
+
+        public FSharpFunc<int, Unit> OnStep
+        {
+            get
+            {
+                return stepCallback;
+            }
+            set
+            {
+                stepCallback = value;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：(unit -&gt; long)] </summary>
+        public virtual long Timeout
+        {
+            get
+            {
+                // Default limit of 120000 ms, which is two minutes.
+                return (2 * 60 * 1000);
+            }
+        }
+
+        public FSharpFunc<string, Unit> Log
+        {
+            get
+            {
+                return log;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：abstract Prepare: long -&gt; unit] </summary>
+        public abstract void Prepare(long millis);
+
+        /// <summary>[Signature: OBREVEL.LevelRule：abstract Check: (long * (ControlPadInfo *
+        /// ControlPadInfo)) -&gt; unit] </summary>
+        public abstract void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos);
+
+        /// <summary>
+        /// judge is called on every tick to read the current pair of pad states.
+        /// </summary>
+        public void Start(FSharpFunc<Unit, Tuple<ControlPadInfo, ControlPadInfo>> judge)
+        {
+            LevelRule rule = this;
+            // A rule that was already running is stopped first, so repeated Start calls never
+            // leave two timers sampling.
+            if (!(rule.intervalDisposable == null))
+            {
+                rule.intervalDisposable.Value.Dispose();
+            }
+            // Prepare sees the same start time that the timeout and the finish time are measured
+            // from.
+            rule.startTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            rule.Prepare(rule.startTime);
+            // Ticks stop once Timeout passes; no callback is invoked when that happens, and the
+            // subscription is kept until the next Stop or Start.
+            rule.intervalDisposable =
+                FSharpOption<IDisposable>.Some(
+                    ObservableExtensions.Subscribe<long>(
+                        Observable.TakeWhile<long>(
+                            Observable.Interval(TimeSpan.FromMilliseconds(rule.checkInterval)),
+                            (long x) =>
+                                (DateTimeOffset.Now.ToUnixTimeMilliseconds() - rule.startTime) <
+                                rule.Timeout),
+                        (long tick) =>
+                            rule.Check(tick, judge.Invoke(null))));
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
+        public void Stop()
+        {
+            LevelRule rule = this;
+            if (!(rule.intervalDisposable == null))
+            {
+                rule.intervalDisposable.Value.Dispose();
+                // Setting this to null makes a second Stop do nothing.
+                rule.intervalDisposable = null;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：int] </summary>
+        internal int checkIntervalMs;
+
+        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; int] </summary>
+        public int CheckInterval
+        {
+            get
+            {
+                return checkIntervalMs;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; long] </summary>
+        public long StartTime
+        {
+            get
+            {
+                return startTime;
+            }
+        }
+
+        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
+        public void StepPrompt()
+        {
+            Util.__ndf34fad6f4dbfd187d1dc6d5(FSharpOption<int>.Some(100));
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Input;
+using Common;
+using Plugin.BLE.Abstractions.Contracts;
+
+namespace OBREVEL
+{
+    public partial class ScanViewModel
+    {
+        /// <summary>
+        /// Command bound to the scan trigger; it is disabled while a refresh is in progress.
+        /// </summary>
+        private sealed class ScanCommand : ICommand
+        {
+            private readonly ScanViewModel owner;
+
+            public ScanCommand(ScanViewModel owner)
+            {
+                this.owner = owner;
+            }
+
+            public bool CanExecute(object parameter)
+            {
+                return !owner.IsRefreshing;
+            }
+
+            public void Execute(object parameter)
+            {
+                owner.StartScan(null);
+            }
+
+            /// <summary>
+            /// Handlers are discarded, so bound controls are never told to re-query CanExecute when
+            /// IsRefreshing changes.
+            /// </summary>
+            public event EventHandler CanExecuteChanged
+            {
+                add { }
+                remove { }
+            }
+        }
+
+        private static Action<string> TagLogger(string tag)
+        {
+            return s => DLog.TagD("===>", tag, s);
+        }
+
+        private static Func<ScannedDeviceInfo, bool> DeviceIdMatcher(IDevice device)
+        {
+            // Scanned entries keep the id as a string, so the device id is converted before
+            // comparing.
+            return scanned => string.Equals(scanned.Id, device.Id.ToString());
+        }
+
+        private void AddDevices(List<IDevice> ds)
+        {
+            foreach (var d in ds)
+            {
+                // A filter set on scanFilter takes precedence; otherwise defaultScanFilter decides
+                // which devices are listed.
+                var filter = scanFilter ?? new Func<IDevice, bool>(defaultScanFilter);
+                if (filter(d))
+                {
+                    var scanDevice = new ScannedDeviceInfo(d);
+                    scanDevice.Id = d.Id.ToString();
+                    scanDevice.Signal = d.Rssi;
+                    scannedDevices.Add(scanDevice);
+                }
+            }
+            // The refresh indicator clears once at least one device has been listed; an empty
+            // batch leaves it running.
+            if (scannedDevices.Count > 0)
+            {
+                IsRefreshing = false;
+            }
+        }
+
+        private void OnScanError(Exception e)
+        {
+            StopScan();
+            log(string.Format("discovery error: {0}", e.Message));
+        }
+    }
+}

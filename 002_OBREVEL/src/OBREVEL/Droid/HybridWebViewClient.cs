@@ -1,0 +1,18 @@
+using Android.App;
+using Android.Content;
+using Android.Webkit;
+using Java.Net;
+
+namespace OBREVEL.Droid
+{
+    /// <summary>
+    /// Client set on the web view; the override only defers to the base behaviour.
+    /// </summary>
+    public class HybridWebViewClient : WebViewClient
+    {
+        // ReSharper disable once RedundantOverriddenMember
+        public override void OnPageFinished(WebView wv, string uri) {
+            base.OnPageFinished(wv, uri);
+        }
+    }
+}

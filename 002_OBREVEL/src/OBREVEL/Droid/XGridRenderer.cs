@@ -1,0 +1,39 @@
+using Android.Content;
+using Android.Graphics.Drawables;
+using Android.Views;
+using Android.Widget;
+using OBREVEL.Droid;
+using Android.Views.Animations;
+using Android.Runtime;
+using Microsoft.FSharp.Core;
+using Xamarin.Essentials;
+using Xamarin.Forms.Platform.Android;
+// ReSharper disable All
+
+namespace OBREVEL.Droid
+{
+    /// <summary>
+    /// Custom renderer for a Forms view; it only logs element changes and adds no native control of
+    /// its own.
+    /// </summary>
+    public class XGridRenderer : Xamarin.Forms.Platform.Android.ViewRenderer {
+        internal FSharpFunc<string, Unit> log;
+
+        protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Xamarin.Forms.View> e) {
+            base.OnElementChanged(e);
+            // The curried printf formats the new element with %s and the control with %O, so
+            // e.NewElement must not be null here or ToString throws.
+            log.Invoke(FSharpFunc<string, Android.Views.View>.InvokeFast(
+                PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, FSharpFunc<Android.Views.View, string>>, Unit, string, string>("OnElementChanged %s, control: %O")),
+                e.NewElement.ToString(),
+                this.Control));
+            // The Control check only logs; nothing else depends on a native control existing.
+            if (this.Control != null) {
+                log.Invoke("this.Control <> null");
+            }
+        }
+
+        public XGridRenderer(Context context) : base(context) {
+        }
+    }
+}
