@@ -181,6 +181,12 @@ namespace OBREVEL {
             }
         }
         
+        public static string ConnectingDetail {
+            get {
+                return ResourceManager.GetString("ConnectingDetail", resourceCulture);
+            }
+        }
+        
         public static string ConnFailed {
             get {
                 return ResourceManager.GetString("ConnFailed", resourceCulture);

@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.FSharp.Core;
 using Common;
 using Common.Ble;
+using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using System.Reactive.Subjects;
@@ -18,12 +19,11 @@ namespace BleAdapters
 
         /// <summary>
         /// The static constructor runs once per app domain, before this type is first used. That
-        /// first use therefore creates the shared Ble instance and sets InitStage.
+        /// first use therefore creates the shared Ble instance.
         /// </summary>
         static BleWiring()
         {
             Ble.Instance = new Ble();
-            Ble.InitStage = 13;
         }
 
         /// <summary>
@@ -365,10 +365,7 @@ namespace BleAdapters
             public override Unit Invoke(DeviceEventArgs e)
             {
                 owner.log.Invoke("DeviceDisconnected!");
-                // The callback goes through the owner's self-reference cell, not the owner field
-                // directly. CheckThis throws if that cell is still null, which happens when the
-                // event fires before the Ble instance has finished construction.
-                LanguagePrimitives.IntrinsicFunctions.CheckThis<Ble>(owner.@this.contents).DisconnectedCallback(e);
+                owner.DisconnectedCallback(e);
                 return null;
             }
         }
@@ -451,7 +448,7 @@ namespace BleAdapters
                 // Lost connections run the same disconnected callback as ordinary disconnects, so
                 // the helper's cleanup runs once either way. The error is then also pushed to the
                 // subject, after that cleanup.
-                LanguagePrimitives.IntrinsicFunctions.CheckThis<Ble>(owner.@this.contents).DisconnectedCallback(e);
+                owner.DisconnectedCallback(e);
                 // Subscribers to this subject see only lost connections, never ordinary
                 // disconnects. A subscriber that throws here propagates back into the adapter's
                 // event invocation.

@@ -8,6 +8,9 @@ using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
 using System.Reactive.Subjects;
+using System.Runtime.CompilerServices;
+using BleAdapters;
+using Plugin.BLE;
 
 namespace Common.Ble
 {
@@ -31,6 +34,40 @@ namespace Common.Ble
         internal IAdapter CurrentAdapter;
 
         public static Ble Current => Ble.Instance;
+
+        /// The shared instance is made by BleWiring's static constructor, which this runs first.
+        static Ble()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(BleWiring).TypeHandle);
+        }
+
+        public Ble()
+        {
+            log = new BleWiring.TagLogger();
+            manager = CrossBluetoothLE.Current;
+            CurrentAdapter = adapter = manager.Adapter;
+            scanned = new List<IDevice>();
+            DeviceLostSubject = disconnectedSubject = new Subject<IDevice>();
+            deviceChangeEvent = new FSharpEvent<FSharpOption<IDevice>>();
+            newDeviceFoundEvent = new FSharpEvent<IDevice>();
+            ConnectedDevicesSubject = new BehaviorSubject<List<IDevice>>(new List<IDevice>());
+            ConnectionErrorSubject = new Subject<DeviceErrorEventArgs>();
+            DiscoveriesSubject = new BehaviorSubject<List<IDevice>>(scanned);
+            NewDeviceSubject = new Subject<IDevice>();
+            new BleWiring.SubscribeStateChanged(manager).Invoke(new BleWiring.StateChangedHandlerFactory().Invoke(
+                SenderIgnored(new BleWiring.StateChangedLogger { owner = this })));
+            new BleWiring.SubscribeDeviceDiscovered(adapter).Invoke(new BleWiring.DiscoveredHandlerFactory().Invoke(
+                SenderIgnored(new BleWiring.DiscoveryCallbackInvoker(this))));
+            new BleWiring.SubscribeDeviceConnected(adapter).Invoke(new BleWiring.ConnectedHandlerFactory().Invoke(
+                SenderIgnored(new BleWiring.ConnectedCallbackInvoker(this))));
+            new BleWiring.SubscribeDeviceDisconnected(adapter).Invoke(new BleWiring.DisconnectedHandlerFactory().Invoke(
+                SenderIgnored(new BleWiring.DisconnectedHandler { owner = this })));
+            new BleWiring.SubscribeConnectionLost(adapter).Invoke(new BleWiring.ConnectionLostHandlerFactory().Invoke(
+                SenderIgnored(new BleWiring.ConnectionLostHandler { owner = this, onConnectionError = ConnectionErrorSubject })));
+        }
+
+        static FSharpFunc<object, FSharpFunc<T, Unit>> SenderIgnored<T>(FSharpFunc<T, Unit> callback) =>
+            FSharpFunc<object, FSharpFunc<T, Unit>>.FromConverter(sender => callback);
 
         public event FSharpHandler<FSharpOption<IDevice>> DeviceChanged
         {
