@@ -31,3 +31,42 @@ namespace OBREVEL.Tests
         }
     }
 }
+
+namespace OBREVEL.Tests
+{
+    using System.Linq;
+    using Xamarin.Forms;
+    using Xamarin.Forms.Platform.Android;
+
+    /// The app started once for all tests, as the launcher starts it (MainActivity.OnCreate).
+    static class StartedApp
+    {
+        static readonly Lazy<Android.App.Activity> activity =
+            new Lazy<Android.App.Activity>(() => Android.App.Activity.Launch(typeof(Droid.MainActivity).Assembly));
+
+        public static void Start()
+        {
+            _ = activity.Value;
+            AndroidPlatform.WaitIdle();
+        }
+
+        public static Page Screen => AndroidPlatform.Invoke(() => AndroidPlatform.CurrentPage);
+
+        /// Goes back to the entrance page, as the tests begin there.
+        public static void Home()
+        {
+            Start();
+            AndroidPlatform.Invoke(() => { AndroidPlatform.Application.MainPage.Navigation.PopToRootAsync(false); });
+            AndroidPlatform.WaitIdle();
+        }
+
+        public static void Publish(EventName name, object message = null)
+        {
+            if (message == null) EventExtensions.PublishEvent(name);
+            else EventExtensions.PublishEvent(name, message);
+            AndroidPlatform.WaitIdle();
+        }
+
+        public static void Tap(string name) => AndroidPlatform.Invoke(() => ((IButtonController)Screen.FindByName(name)).SendClicked());
+    }
+}

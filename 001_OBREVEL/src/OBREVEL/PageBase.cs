@@ -2,22 +2,14 @@ namespace OBREVEL
 {
     using Microsoft.FSharp.Collections;
     using Microsoft.FSharp.Core;
-    using Rg.Plugins.Popup.Extensions;
     using ReactiveUI;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
-    using AT66Data.Common;
-    using CommonBle.Common;
 
     using System.Reactive;
     using Xamarin.Essentials;
     using Plugin.Hud;
-    using OBREVEL.Model;
-    using OBREVEL.Controls;
-    using OBREVEL.Controls.WebView;
-    using OBREVEL.Entitys;
-    using OBREVEL.Resx;
 
     using PageBase_ = Xamarin.Forms.ContentPage;
 

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using System.Reactive.Subjects;
-using CommonBle.Ble;
-using CommonFSharp;
 using Microsoft.FSharp.Control;
 using Xamarin.Forms;
 

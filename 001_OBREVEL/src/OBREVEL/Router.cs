@@ -10,6 +10,22 @@ namespace OBREVEL {
             Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => navigation.PushAsync((Page)page));
         }
 
+        /// <summary>
+        /// Turns a navigation event into a page change, on the UI thread whatever thread it
+        /// arrives on; every other event is ignored.
+        /// </summary>
+        public static void route(Common.RxEvent routeEvent) {
+            EventName name;
+            if (!Enum.TryParse(routeEvent.name, out name)) return;
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
+                switch (name) {
+                    case EventName.Back: PopPage.Invoke(); break;
+                    case EventName.ScanToEntrance: navigation.PopToRootAsync(); break;
+                    case EventName.OpenScan: PushScanPage.Invoke(); break;
+                }
+            });
+        }
+
         internal static class PopPage {
             /// <summary>
             /// Unlike navigateTo, this is not marshalled to the UI thread and its task is not

@@ -24,6 +24,22 @@ namespace OBREVEL
             InitializeComponent();
         }
 
+        internal ScanViewModel viewModel;
+        internal string[] scanPrefixes;
+
+        /// With no view model or prefixes given, a new view model and the drone prefixes.
+        public ScanPage(ScanViewModel viewModel, string[] scanPrefixes) : this()
+        {
+            this.viewModel = viewModel ?? new ScanViewModel();
+            this.scanPrefixes = scanPrefixes ?? AppConfig.BLE_DEVICE_PREFIXES;
+            BindingContext = this.viewModel;
+        }
+
+        void OnDeviceTapped(object sender, ItemTappedEventArgs e)
+        {
+            ConnectDevice(((ScannedDeviceInfo)e.Item).Device);
+        }
+
         FSharpFunc<string, Microsoft.FSharp.Core.Unit> log =
             FSharpFunc<string, Microsoft.FSharp.Core.Unit>.FromConverter(
                 (string s) => { DLog.TagD("===>", "ScanPage", s); return null; });
@@ -60,8 +76,7 @@ namespace OBREVEL
                         log.Invoke($"user permission: { t.Result.ToString() }");
                         StartScan();
                         return null;
-                    })
-                    .RunSynchronously();
+                    });
             });
 
             return DefaultAsyncBuilder.Zero();
@@ -71,12 +86,16 @@ namespace OBREVEL
         {
             // Called with null when a device is chosen, before the connect prompt.
             viewModel.StartScan(null);
+            if (viewModel.DevList == null)
+            {
+                StartConnect(dev);
+                return;
+            }
 
             var ff =
                 FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>.FromConverter((_) => 
                 {
-                    // Waits on the main-thread alert with .Result; this lambda runs on the calling
-                    // thread, so a caller already on the main thread would wait on itself.
+                    // Waits on the main-thread alert with .Result; this lambda runs on a pool thread.
                     var task = Device.InvokeOnMainThreadAsync(() => DisplayAlert(I18n.AlreadyConnTitle, I18n.AlreadyConnMsg, I18n.Confirm, I18n.Cancel));
                     var r = task.Result;
                     if (r)
@@ -93,9 +112,9 @@ namespace OBREVEL
                         return DefaultAsyncBuilder.Zero();
                     }
                 });
-            // Blocks the calling thread until the prompt is answered and, on confirm, the old
-            // device is disconnected and a one-second pause has run.
-            FSharpAsync.RunSynchronously(ff.Invoke(null), default, default);
+            // Runs on a pool thread: the prompt is answered on the main thread and, on confirm, the
+            // old device is disconnected and a one-second pause has run.
+            FSharpAsync.Start(ff.Invoke(null), null);
         }
 
         void StartConnect(IDevice dev)

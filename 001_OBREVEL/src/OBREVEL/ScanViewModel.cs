@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Input;
 using Common;
 using Plugin.BLE.Abstractions.Contracts;
@@ -60,7 +61,7 @@ namespace OBREVEL
                 // A filter set on scanFilter takes precedence; otherwise defaultScanFilter decides
                 // which devices are listed.
                 var filter = scanFilter ?? new Func<IDevice, bool>(defaultScanFilter);
-                if (filter(d))
+                if (filter(d) && !scannedDevices.Any(DeviceIdMatcher(d)))
                 {
                     var scanDevice = new ScannedDeviceInfo(d);
                     scanDevice.Id = d.Id.ToString();

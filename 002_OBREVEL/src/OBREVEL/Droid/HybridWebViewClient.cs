@@ -1,7 +1,6 @@
 using Android.App;
 using Android.Content;
 using Android.Webkit;
-using Java.Net;
 
 namespace OBREVEL.Droid
 {

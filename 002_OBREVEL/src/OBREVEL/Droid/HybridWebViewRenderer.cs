@@ -12,16 +12,22 @@ using AndroidWebView = Android.Webkit.WebView;
 using Microsoft.FSharp.Core;
 using Xamarin.Essentials;
 
+[assembly: ExportRenderer(typeof(HybridWebView), typeof(HybridWebViewRenderer))]
+
 namespace OBREVEL.Droid
 {
     /// <summary>
     /// Renderer that loads a bundled asset page, exposes the Bridge object to its scripts and runs
-    /// scripts published as loadHtmlString events.
+    /// scripts published as ExecuteJs events.
     /// </summary>
     public class HybridWebViewRenderer : WebViewRenderer
     {
         internal FSharpFunc<string, Unit> log;
         internal FSharpOption<IDisposable> updateDisposable;
+
+        public HybridWebViewRenderer(Context context) : base(context) {
+            log = new AppFunctions.TouchBindings.DebugLogger("HybridWebViewRenderer");
+        }
         protected override void OnElementChanged(ElementChangedEventArgs<global::Xamarin.Forms.WebView> evt) {
             base.OnElementChanged(evt);
             if (evt.NewElement != null) {
@@ -49,10 +55,10 @@ namespace OBREVEL.Droid
                     FSharpOption<object> message = e.message;
                     EventName eventName;
                     // Event names that are not EventName members are ignored, and only
-                    // loadHtmlString is acted on.
+                    // ExecuteJs is acted on.
                     if (Enum.TryParse(name, out eventName)) {
                         switch (eventName) {
-                            case EventName.loadHtmlString:
+                            case EventName.ExecuteJs:
                                 // EvaluateJavascript must run on the main thread, while events may
                                 // be published from any thread.
                                 Device.InvokeOnMainThreadAsync(delegate {

@@ -1,8 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using Android.Graphics.Drawables;
 using Android.Webkit;
-using Android.Widget;
 using Java.Interop;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -19,7 +17,10 @@ namespace OBREVEL.Droid
     // The JavaScript interface object must have a @JavascriptInterface annotation.
     public partial class JsBridge : Java.Lang.Object
     {
-        internal FSharpFunc<string, Unit> log;
+        internal FSharpFunc<string, Unit> log = new AppFunctions.TouchBindings.DebugLogger("JsBridge");
+
+        public JsBridge(Android.Content.Context context) {
+        }
 
         /// <summary>
         /// Methods reached from page scripts run on a WebView background thread, not the UI thread,
@@ -32,9 +33,9 @@ namespace OBREVEL.Droid
                 PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>("sendMsgToApp name: %s, json: %s")),
                 name,
                 json));
-            // Page messages reach the shared app as a (name, json) tuple under the sendMsgToApp
+            // Page messages reach the shared app as a (name, json) tuple under the SendMsgToApp
             // event.
-            RxPublisher.Publish(EventName.sendMsgToApp.ToString(), new Tuple<string, string>(name, json));
+            RxPublisher.Publish(EventName.SendMsgToApp.ToString(), new Tuple<string, string>(name, json));
         }
         
         [JavascriptInterface]
@@ -44,9 +45,9 @@ namespace OBREVEL.Droid
                 PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>("getMsgFromApp name: %s, json: %s")),
                 name,
                 json));
-            // This overload publishes under sendMsgToApp as well, so subscribers cannot tell it
+            // This overload publishes under SendMsgToApp as well, so subscribers cannot tell it
             // apart from SendMsgToApp.
-            RxPublisher.Publish(EventName.sendMsgToApp.ToString(), new Tuple<string, string>(name, json));
+            RxPublisher.Publish(EventName.SendMsgToApp.ToString(), new Tuple<string, string>(name, json));
         }
         
         /// <summary>
@@ -64,7 +65,7 @@ namespace OBREVEL.Droid
         [JavascriptInterface]
         [Export("goBack")]
         public void GoBack() {
-            RxPublisher.Publish(EventName.goBack.ToString());
+            RxPublisher.Publish(EventName.Back.ToString());
         }
     }
 }

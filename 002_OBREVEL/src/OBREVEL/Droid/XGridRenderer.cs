@@ -1,14 +1,13 @@
 using Android.Content;
-using Android.Graphics.Drawables;
 using Android.Views;
-using Android.Widget;
 using OBREVEL.Droid;
-using Android.Views.Animations;
 using Android.Runtime;
 using Microsoft.FSharp.Core;
 using Xamarin.Essentials;
 using Xamarin.Forms.Platform.Android;
 // ReSharper disable All
+
+[assembly: Xamarin.Forms.ExportRenderer(typeof(OBREVEL.XGrid), typeof(OBREVEL.Droid.XGridRenderer))]
 
 namespace OBREVEL.Droid
 {
@@ -34,6 +33,7 @@ namespace OBREVEL.Droid
         }
 
         public XGridRenderer(Context context) : base(context) {
+            log = new AppFunctions.TouchBindings.DebugLogger("XGridRenderer");
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using BleAdapters;
@@ -175,6 +176,16 @@ namespace Common.Ble
             log.Invoke("StartScanningForDevicesAsync……");
             // The scan is started without awaiting; errors from the task are not observed here.
             Task _ = adapter.StartScanningForDevicesAsync();
+        }
+        /// <summary>
+        /// Follows a connect that has been started: the connected list now and as it changes,
+        /// ending if nothing is connected within the scan time.
+        /// </summary>
+        public IObservable<List<IDevice>> Scan()
+        {
+            var connected = this.OnConnectedDevices.Where(ds => ds.Count > 0);
+            var timeout = Observable.Timer(TimeSpan.FromMilliseconds(adapter.ScanTimeout)).TakeUntil(connected);
+            return this.OnConnectedDevices.TakeUntil(timeout);
         }
         public void StopScan()
         {

@@ -1,0 +1,140 @@
+// Stand-in for the phone: plays the phone and no more. It starts the app as Android's launcher
+// does (MainActivity.OnCreate), runs the UI thread, prints what the screen shows after each step,
+// and turns the lines it reads from standard input into what a person does on the phone.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+
+static class Program
+{
+    const string Help = @"commands:
+  tap NAME       tap the element named NAME (its x:Name, or the text it shows)
+  back           the phone's back button
+  answer TEXT    answer the alert on screen (yes/no) or the prompt (the text, or cancel)
+  wait MS        let MS milliseconds pass
+  help, quit";
+
+    static int Main()
+    {
+        Console.WriteLine(Help);
+        Android.App.Activity.Launch(typeof(OBREVEL.Droid.MainActivity).Assembly);
+        AndroidPlatform.WaitIdle();
+        PrintScreen();
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line == "" || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            var parts = line.Split(' ', 2);
+            var arg = parts.Length > 1 ? parts[1].Trim() : "";
+            try
+            {
+                switch (parts[0])
+                {
+                    case "quit": return 0;
+                    case "help": Console.WriteLine(Help); continue;
+                    case "tap": AndroidPlatform.Invoke(() => Tap(arg)); break;
+                    case "back": AndroidPlatform.Invoke(() => AndroidPlatform.Application.MainPage.SendBackButtonPressed()); break;
+                    case "answer": Answer(arg); break;
+                    case "wait": Thread.Sleep(int.Parse(arg)); break;
+                    default: Console.WriteLine("unknown command; try help"); continue;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("! " + e.Message);
+            }
+            AndroidPlatform.WaitIdle();
+            PrintScreen();
+        }
+        return 0;
+    }
+
+    static void Answer(string answer)
+    {
+        var dialog = AndroidPlatform.Dialogs.FirstOrDefault() ?? throw new InvalidOperationException("no alert or prompt on screen");
+        AndroidPlatform.Answer(dialog, answer);
+    }
+
+    static void Tap(string name)
+    {
+        var page = AndroidPlatform.CurrentPage;
+        var target = Visible(page).FirstOrDefault(e =>
+            page.FindByName(name) == e || e.StyleId == name || TextOf(e) == name || e is ListView l && Items(l).Any(i => ItemText(i) == name));
+        switch (target)
+        {
+            case IButtonController button: button.SendClicked(); return;
+            case ListView list:
+                var index = Items(list).ToList().FindIndex(item => ItemText(item) == name);
+                list.NotifyRowTapped(index, null);
+                return;
+            case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>()) tap.SendTapped(view);
+                return;
+            default:
+                throw new InvalidOperationException($"nothing to tap named '{name}'");
+        }
+    }
+
+    static IEnumerable<object> Items(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
+
+    static string ItemText(object item) => item.GetType().GetProperty("Name")?.GetValue(item)?.ToString() ?? item.ToString();
+
+    static string TextOf(Element e) => e switch
+    {
+        Button b => b.Text,
+        Label l => l.Text,
+        _ => null
+    };
+
+    /// The visible elements of a page, in tree order.
+    static IEnumerable<Element> Visible(Element root)
+    {
+        foreach (var child in ((IElementController)root).LogicalChildren)
+        {
+            if (child is VisualElement v && !v.IsVisible) continue;
+            yield return child;
+            foreach (var e in Visible(child)) yield return e;
+        }
+    }
+
+    static void PrintScreen() => AndroidPlatform.Invoke(() =>
+    {
+        var page = AndroidPlatform.CurrentPage;
+        Console.WriteLine($"=== {page?.GetType().Name} {page?.Title}".TrimEnd());
+        foreach (var popup in Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack)
+            Console.WriteLine($"  (popup {popup.GetType().Name})");
+        var screen = Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.LastOrDefault() ?? (Element)page;
+        foreach (var e in Visible(screen))
+        {
+            var shown = Describe(e);
+            if (shown == null) continue;
+            var name = string.IsNullOrEmpty(e.StyleId) ? "" : " " + e.StyleId;
+            var state = e is VisualElement v && !v.IsEnabled ? " (disabled)" : "";
+            Console.WriteLine($"  [{e.GetType().Name}{name}] {shown}{state}");
+        }
+        foreach (var dialog in AndroidPlatform.Dialogs)
+        {
+            if (dialog is AlertArguments alert) Console.WriteLine($"  (alert) {alert.Title}: {alert.Message} [{alert.Accept}/{alert.Cancel}]");
+            if (dialog is PromptArguments prompt) Console.WriteLine($"  (prompt) {prompt.Title}: {prompt.Message} [{prompt.Accept}/{prompt.Cancel}]");
+        }
+    });
+
+    static string Describe(Element e) => e switch
+    {
+        Button b => b.Text,
+        Label l => l.Text,
+        ImageButton ib => Source(ib.Source),
+        Image i => Source(i.Source),
+        ListView list => string.Join(" | ", Items(list).Select(ItemText)),
+        _ => null
+    };
+
+    static string Source(ImageSource source) => source is FileImageSource file ? file.File : source?.ToString();
+}
