@@ -368,6 +368,7 @@ namespace Xamarin.Forms.Platform.Android
                     action();
                     // The screen follows the navigation that the action may have changed.
                     if (Application != null) Show(CurrentPage);
+                    if (shown != null) EnablePlatform(shown);
                 }
                 catch (Exception e) { Console.Error.WriteLine("UI thread: " + e); }
                 finally { Interlocked.Decrement(ref busy); }
@@ -396,11 +397,13 @@ namespace Xamarin.Forms.Platform.Android
 
         public static void Invoke(Action action) => Invoke<object>(() => { action(); return null; });
 
-        /// Waits until the UI thread has had nothing to do for `quiet` milliseconds.
+        /// Waits until the UI thread has had nothing to do for `quiet` milliseconds, or two seconds
+        /// have passed (a running animation or timer keeps it busy).
         public static void WaitIdle(int quiet = 100)
         {
             var idleSince = DateTime.Now;
-            while ((DateTime.Now - idleSince).TotalMilliseconds < quiet)
+            var deadline = idleSince.AddSeconds(2);
+            while ((DateTime.Now - idleSince).TotalMilliseconds < quiet && DateTime.Now < deadline)
             {
                 Thread.Sleep(10);
                 if (Volatile.Read(ref busy) > 0) idleSince = DateTime.Now;
@@ -436,6 +439,17 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         static Page shown;
+        static readonly PropertyInfo isPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+
+        /// As the renderers do on a phone: marks each element on screen as having a platform, without
+        /// which Forms neither measures nor lays it out.
+        static void EnablePlatform(Page page)
+        {
+            foreach (var element in new VisualElement[] { page }.Concat(Descendants(page)))
+                if (!element.IsPlatformEnabled()) isPlatformEnabled.SetValue(element, true);
+        }
+
+        static bool IsPlatformEnabled(this VisualElement element) => (bool)isPlatformEnabled.GetValue(element);
 
         /// The screen follows the navigation: the page that left disappears, the new one appears.
         public static void Show(Page page)
@@ -443,7 +457,10 @@ namespace Xamarin.Forms.Platform.Android
             if (page == shown) return;
             shown?.SendDisappearing();
             shown = page;
-            page?.SendAppearing();
+            if (page == null) return;
+            EnablePlatform(page);
+            page.Layout(new Rectangle(Point.Zero, Device.Info.ScaledScreenSize));
+            page.SendAppearing();
         }
 
         /// Alerts (AlertArguments) and prompts (PromptArguments) waiting for an answer, oldest first.

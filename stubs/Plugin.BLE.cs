@@ -224,7 +224,7 @@ namespace Plugin.BLE.Simulated
         }
 
         /// A peripheral of the given name; the kinds of device the project talks to get their services.
-        public static SimulatedDevice Create(string name) => new SimulatedDevice(name);
+        public static SimulatedDevice Create(string name) => SimulatedDrone.IsDroneName(name) ? new SimulatedDrone(name) : new SimulatedDevice(name);
 
         public Guid Id { get; }
         public string Name { get; }

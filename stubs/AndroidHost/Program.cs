@@ -16,6 +16,9 @@ static class Program
   tap NAME       tap the element named NAME (its x:Name, or the text it shows)
   back           the phone's back button
   answer TEXT    answer the alert on screen (yes/no) or the prompt (the text, or cancel)
+  touch down X Y, touch move X Y, touch up
+                 a finger on the touch area, X and Y in screen points (800 x 450)
+  tilt X Y       tilt the phone: the accelerometer reads X and Y (in g)
   wait MS        let MS milliseconds pass
   help, quit";
 
@@ -43,6 +46,11 @@ static class Program
                     case "back": AndroidPlatform.Invoke(() => AndroidPlatform.Application.MainPage.SendBackButtonPressed()); break;
                     case "answer": Answer(arg); break;
                     case "wait": Thread.Sleep(int.Parse(arg)); break;
+                    case "touch": AndroidPlatform.Invoke(() => Touch(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries))); break;
+                    case "tilt":
+                        var g = arg.Split(' ').Select(float.Parse).ToArray();
+                        Xamarin.Essentials.Accelerometer.Feed(new System.Numerics.Vector3(g[0], g[1], -1));
+                        break;
                     default: Console.WriteLine("unknown command; try help"); continue;
                 }
             }
@@ -82,6 +90,23 @@ static class Program
         }
     }
 
+    /// A finger on the page's touch grid, delivered to its renderer as Android delivers it, in pixels.
+    static void Touch(string[] args)
+    {
+        var grid = Visible(AndroidPlatform.CurrentPage).OfType<OBREVEL.XGrid>().First();
+        var view = AndroidPlatform.RendererOf(grid).NativeView;
+        var action = args[0] switch
+        {
+            "down" => Android.Views.MotionEventActions.Down,
+            "move" => Android.Views.MotionEventActions.Move,
+            "up" => Android.Views.MotionEventActions.Up,
+            _ => throw new InvalidOperationException("touch down|move|up")
+        };
+        var scale = (float)Device.Info.ScalingFactor;
+        (float x, float y) = args.Length > 2 ? (float.Parse(args[1]) * scale, float.Parse(args[2]) * scale) : (0f, 0f);
+        view.DispatchTouchEvent(new Android.Views.MotionEvent(action, 0, (0, x, y)));
+    }
+
     static IEnumerable<object> Items(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();
 
     static string ItemText(object item) => item.GetType().GetProperty("Name")?.GetValue(item)?.ToString() ?? item.ToString();
@@ -116,8 +141,13 @@ static class Program
             var shown = Describe(e);
             if (shown == null) continue;
             var name = string.IsNullOrEmpty(e.StyleId) ? "" : " " + e.StyleId;
-            var state = e is VisualElement v && !v.IsEnabled ? " (disabled)" : "";
+            var state = e is VisualElement v && !v.IsEnabled ? " (disabled)" : e is OBREVEL.CircleBgButton { IsSelected: true } ? " (selected)" : "";
             Console.WriteLine($"  [{e.GetType().Name}{name}] {shown}{state}");
+        }
+        foreach (var drone in Plugin.BLE.Simulated.SimulatedRadio.Instance.InRange.OfType<Plugin.BLE.Simulated.SimulatedDrone>())
+        {
+            var last = drone.Flights.LastOrDefault();
+            if (last != null) Console.WriteLine($"  (drone {drone.Name} last received) {Plugin.BLE.Simulated.SimulatedDrone.Describe(last)}");
         }
         foreach (var dialog in AndroidPlatform.Dialogs)
         {
@@ -133,6 +163,8 @@ static class Program
         ImageButton ib => Source(ib.Source),
         Image i => Source(i.Source),
         ListView list => string.Join(" | ", Items(list).Select(ItemText)),
+        OBREVEL.ControlPadView pad => $"stick x {pad.PadRatioX:0.00}, y {pad.PadRatioY:0.00}",
+        OBREVEL.SeekBarView bar => $"{bar.Num} of {bar.Min}..{bar.Max}",
         _ => null
     };
 

@@ -67,6 +67,10 @@ namespace OBREVEL.Tests
             AndroidPlatform.WaitIdle();
         }
 
-        public static void Tap(string name) => AndroidPlatform.Invoke(() => ((IButtonController)Screen.FindByName(name)).SendClicked());
+        public static void Tap(string name)
+        {
+            AndroidPlatform.Invoke(() => ((IButtonController)Screen.FindByName(name)).SendClicked());
+            AndroidPlatform.WaitIdle();
+        }
     }
 }

@@ -13,6 +13,7 @@ namespace OBREVEL
             // Set before anything touches g.r.Router, which captures this navigation once.
             MainPage = new NavigationPage(new EntrancePage());
             var ble = Common.Ble.Ble.Current;
+            FlyControl.Current.Boot();
             RxPublisher.OnEvent.Subscribe(Bridges.RouteEventAction.Invoke);
             new Bridges.UnhandledExceptionSubscriber(AppDomain.CurrentDomain).Invoke(
                 new Bridges.UnhandledExceptionHandlerFactory().Invoke(

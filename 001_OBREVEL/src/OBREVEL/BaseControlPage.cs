@@ -8,14 +8,12 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using com.apex.device.at66;
-using com.apex.device.common;
 using Rg.Plugins.Popup.Services;
 using Microsoft.FSharp.Control;
 using System.Reactive.Subjects;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Plugin.Hud;
-using CommonBle;
 using CommonFSharp;
 
 namespace OBREVEL
@@ -29,7 +27,7 @@ namespace OBREVEL
     public class BaseControlPage<T> : ContentPage
     {
         [field: NonSerialized]
-        internal FSharpFunc<string, Unit> log = Common.log;
+        internal FSharpFunc<string, Unit> log = Common.CommonModule.log;
 
         [field: NonSerialized]
         internal CompositeDisposable disposeBag = new CompositeDisposable();
@@ -84,7 +82,7 @@ namespace OBREVEL
         /// something resets them.
         /// </summary>
         [field: NonSerialized]
-        internal FlySendData sendData = Common.SendData.Value;
+        internal FlySendData sendData = Common.CommonModule.SendData.Value;
 
         [field: NonSerialized]
         internal ControlPadView LeftPadView = null;
@@ -95,6 +93,27 @@ namespace OBREVEL
         [field: NonSerialized]
         internal bool AutoStopSendValue = false;
 
+        /// Loads the page's XAML (the page type's own), takes its named elements and starts it.
+        public BaseControlPage()
+        {
+            this.LoadFromXaml(typeof(T));
+            leftPad = LeftPadView = this.FindByName<ControlPadView>("leftPad");
+            rightPad = RightPadView = this.FindByName<ControlPadView>("rightPad");
+            fbSeekBarView = this.FindByName<SeekBarView>("fbSeekBarView");
+            lrSeekBarView = this.FindByName<SeekBarView>("lrSeekBarView");
+            sensorButton = this.FindByName<CircleBgButton>("sensorButton");
+            takeOffButton = this.FindByName<CircleBgButton>("takeOffButton");
+            headlessButton = this.FindByName<CircleBgButton>("headlessButton");
+            turnBackButton = this.FindByName<CircleBgButton>("turnBackButton");
+            speedButton = this.FindByName<CircleBgButton>("speedButton");
+            fbSeekBarView.Num = sendData.FrontBackTune;
+            lrSeekBarView.Num = sendData.LeftRightTune;
+            AutoStopSend = true;
+            initUI();
+            initListener();
+            initSensor();
+        }
+
         public void Back(Object o, EventArgs e)
         {
             Common.RxPublisher.Publish(EventName.Back.ToString());
@@ -103,6 +122,7 @@ namespace OBREVEL
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            FlyControl.Current.StartSend();
         }
 
         protected override void OnDisappearing()
@@ -121,7 +141,7 @@ namespace OBREVEL
         {
             // iOS reports touch points in points, while other platforms report raw pixels, so the
             // left/right split is scaled by the screen density there.
-            double scale = string.Equals(Device.RuntimePlatform,"iOS") ? 1d : Device.info.ScalingFactor;
+            double scale = string.Equals(Device.RuntimePlatform,"iOS") ? 1d : Device.Info.ScalingFactor;
             // Touch ids that go down again are removed first, so a reused id does not keep an old
             // position.
             MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.pf);
@@ -148,7 +168,7 @@ namespace OBREVEL
 
         public void OnTouchMove(Object sender, XTouchEventArgs args)
         {
-            double scale = string.Equals(Device.RuntimePlatform, "iOS") ? 1d : Device.info.ScalingFactor;
+            double scale = string.Equals(Device.RuntimePlatform, "iOS") ? 1d : Device.Info.ScalingFactor;
 
             MapModule
                 .Iterate(FuncConvert.FromAction<string, Point>((id, point) =>
@@ -307,8 +327,8 @@ namespace OBREVEL
                     }
 
                     // send here
-                    var frontBack = Common.GSensorFrontBackValue(vector);
-                    var leftRight = Common.GSensorLeftRightValue(vector);
+                    var frontBack = Common.CommonModule.GSensorFrontBackValue(vector);
+                    var leftRight = Common.CommonModule.GSensorLeftRightValue(vector);
 
                     // Tilt writes the same front/back and left/right fields as the right pad, so
                     // the last writer wins.
@@ -361,7 +381,7 @@ namespace OBREVEL
             this.takeOffButton.IsSelected = true;
 
             // The take-off flag travels in the packet and is written once straight over BLE,
-            // outside the periodic send.
+            // outside the periodic send, then cleared so the periodic send does not repeat it.
             this.sendData.IsTogglingTakeOff = true;
             log.Invoke("take off start");
 
@@ -369,8 +389,9 @@ namespace OBREVEL
                 .Start(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unit =>
                 {
                     BleKit.write(FlyControl.Current.WriteUuid, this.sendData);
+                    this.sendData.IsTogglingTakeOff = false;
 
-                    Common.RunOnMainThread(() =>
+                    Common.CommonModule.RunOnMainThread(() =>
                    {
                        log.Invoke("take off end");
                        this.takeOffButton.IsSelected = false;
@@ -384,8 +405,7 @@ namespace OBREVEL
         {
             this.headlessButton.IsSelected = !this.headlessButton.IsSelected;
 
-            // The button toggles, but the packet flag is always set to true here.
-            this.sendData.IsHeadless = true;
+            this.sendData.IsHeadless = this.headlessButton.IsSelected;
 
             FSharpAsync
                 .Start(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unit =>
@@ -407,8 +427,9 @@ namespace OBREVEL
                 .Start(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(unit =>
                 {
                     BleKit.write(FlyControl.Current.WriteUuid, this.sendData);
+                    this.sendData.IsReturning = false;
 
-                    Common.RunOnMainThread(() =>
+                    Common.CommonModule.RunOnMainThread(() =>
                     {
                         this.turnBackButton.IsSelected = false;
                     });

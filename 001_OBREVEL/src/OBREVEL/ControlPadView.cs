@@ -24,6 +24,37 @@ namespace OBREVEL
         internal double padRatioY;
         internal double padDistance;
 
+        public ControlPadView()
+        {
+            padMove = new FSharpEvent<ControlPadEventHandler, ControlPadEventArgs>();
+            rocker = new Image { Source = "rocker.png", WidthRequest = 40, HeightRequest = 40 };
+            Content = new AbsoluteLayout { Children = { rocker } };
+            // Centred once the rocker has its size.
+            rocker.SizeChanged += (sender, e) => Reset();
+        }
+
+        /// <summary>A finger goes down at (x, y), in pixels of the touch grid that holds the pad:
+        /// the rocker's centre goes there, held inside the circle.</summary>
+        public void OnDown(double x, double y)
+        {
+            OnMove(x, y);
+        }
+
+        /// <summary>A finger moves to (x, y), in pixels of the touch grid.</summary>
+        public void OnMove(double x, double y)
+        {
+            double scale = string.Equals(Device.RuntimePlatform, "iOS") ? 1d : Device.Info.ScalingFactor;
+            // The pad's place in the grid: the offsets of the pad and of each layout around it.
+            double left = 0, top = 0;
+            for (Element e = this; e is VisualElement v && !(v is XGrid); e = e.Parent)
+            {
+                left += v.X;
+                top += v.Y;
+            }
+            MoveCenterTo(FSharpOption<double>.Some(x / scale - left - Center.X),
+                         FSharpOption<double>.Some(y / scale - top - Center.Y));
+        }
+
         /// <summary>Occurs when pad moved.</summary>
         public event ControlPadEventHandler OnPadMove
         {

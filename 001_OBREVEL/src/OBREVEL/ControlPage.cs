@@ -1,13 +1,11 @@
 using Xamarin.Forms;
 using System;
-using CommonBle;
 using System.Reactive.Subjects;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using CommonFSharp;
 using static CommonFSharp.BleKit;
 using Microsoft.FSharp.Control;
-using AT66Data;
 using System.Reactive.Linq;
 using Plugin.BLE.Abstractions.Contracts;
 

@@ -1,6 +1,3 @@
-using AT66Data;
-using CommonBle;
-using com.apex.device;
 using com.apex.device.at66;
 using Common;
 using Common.Ble;
@@ -30,6 +27,18 @@ namespace OBREVEL
         internal BehaviorSubject<Vector3> onGyro;
         internal BehaviorSubject<Quaternion> onOrientation;
         internal static GSensor sharedInstance = new GSensor();
+
+        public GSensor()
+        {
+            log = s => DLog.TagD("===>", "GSensor", s);
+            sensorSpeed = SensorSpeed.Game;
+            onAcceleration = new BehaviorSubject<Vector3>(Vector3.Zero);
+            onGyro = new BehaviorSubject<Vector3>(Vector3.Zero);
+            onOrientation = new BehaviorSubject<Quaternion>(Quaternion.Identity);
+            Accelerometer.ReadingChanged += (s, e) => onAcceleration.OnNext(e.Reading.Acceleration);
+            Gyroscope.ReadingChanged += (s, e) => onGyro.OnNext(e.Reading.AngularVelocity);
+            OrientationSensor.ReadingChanged += (s, e) => onOrientation.OnNext(e.Reading.Orientation);
+        }
 
         public static GSensor Current {
             get => sharedInstance;
@@ -108,6 +117,23 @@ namespace OBREVEL
         internal static BindableProperty MaxProperty;
         internal static BindableProperty MinProperty;
         internal static BindableProperty NumProperty;
+
+        static SeekBarView()
+        {
+            BarProperty = BindableProperty.Create(nameof(Bar), typeof(View), typeof(SeekBarView));
+            ThumbProperty = BindableProperty.Create(nameof(Thumb), typeof(View), typeof(SeekBarView));
+            OrientationProperty = BindableProperty.Create(nameof(Orientation), typeof(SeekBarOrientation), typeof(SeekBarView), SeekBarOrientation.Horizontal);
+            MaxProperty = BindableProperty.Create(nameof(Max), typeof(double), typeof(SeekBarView), 100.0);
+            MinProperty = BindableProperty.Create(nameof(Min), typeof(double), typeof(SeekBarView), 0.0);
+            NumProperty = BindableProperty.Create(nameof(Num), typeof(double), typeof(SeekBarView), 0.0);
+        }
+
+        public SeekBarView()
+        {
+            log = s => DLog.TagD("===>", "SeekBarView", s);
+            container = new AbsoluteLayout();
+            Content = container;
+        }
 
         public Xamarin.Forms.View Bar {
             get => (View)GetValue(BarProperty); set => SetValue(BarProperty, value);
@@ -198,6 +224,14 @@ namespace OBREVEL
         internal static FlyControl instance = new FlyControl();
         internal bool deviceConnected;
         internal Subject<byte[]> receivedSubject;
+        internal FSharpOption<IDisposable> rssiDisposable;
+
+        public FlyControl()
+        {
+            log = s => DLog.TagD("===>", "FlyControl", s);
+            sendData = Common.CommonModule.SendData.Value;
+            receivedSubject = onReceived = new Subject<byte[]>();
+        }
 
         public bool IsDeviceConnected => deviceConnected;
 
@@ -230,6 +264,7 @@ namespace OBREVEL
             Common.Ble.Ble.Current.OnConnectedDevices.Subscribe((xs) =>
             {
                 log($"all devices after connected, count: {xs.Count}");
+                deviceConnected = Common.Ble.Ble.Current.GetConnected(AppConfig.BLE_DEVICE_PREFIXES) != null;
                 xs.ForEach((x) =>
                 {
                     log($"name: {x.Name}");
@@ -347,6 +382,31 @@ namespace OBREVEL
 
         public void Write(byte[] bytes)
         {
+            if (writeChar != null)
+            {
+                writeChar.Value.WriteAsync(bytes, CancellationToken.None);
+            }
+        }
+
+        public Guid WriteUuid => DronInfo.KWriteCharId;
+
+        /// The connected drone, or null.
+        public IDevice Device => Common.Ble.Ble.Current.GetConnected(AppConfig.BLE_DEVICE_PREFIXES)?.Value;
+
+        /// Reads the drone's signal strength once a second while it is connected.
+        public void BeginDetectRssi()
+        {
+            StopDetectRssi();
+            rssiDisposable = FSharpOption<IDisposable>.Some(Observable.Interval(TimeSpan.FromSeconds(1)).Subscribe(t => log($"rssi: {Device?.Rssi}")));
+        }
+
+        public void StopDetectRssi()
+        {
+            if (rssiDisposable != null)
+            {
+                rssiDisposable.Value.Dispose();
+                rssiDisposable = null;
+            }
         }
 
         public byte CheckSum(byte[] bytes)

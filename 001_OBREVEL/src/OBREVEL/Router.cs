@@ -22,6 +22,7 @@ namespace OBREVEL {
                     case EventName.Back: PopPage.Invoke(); break;
                     case EventName.ScanToEntrance: navigation.PopToRootAsync(); break;
                     case EventName.OpenScan: PushScanPage.Invoke(); break;
+                    case EventName.EntranceToControl: navigateTo(new ControlPage()); break;
                 }
             });
         }

@@ -2,7 +2,9 @@ using Android.Content;
 using Android.Views;
 using OBREVEL.Droid;
 using Android.Runtime;
+using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
+using AppFunctions;
 using Xamarin.Essentials;
 using Xamarin.Forms.Platform.Android;
 // ReSharper disable All
@@ -17,6 +19,7 @@ namespace OBREVEL.Droid
     /// </summary>
     public class XGridRenderer : Xamarin.Forms.Platform.Android.ViewRenderer {
         internal FSharpFunc<string, Unit> log;
+        internal System.EventHandler<View.TouchEventArgs> touchHandler;
 
         protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Xamarin.Forms.View> e) {
             base.OnElementChanged(e);
@@ -29,6 +32,19 @@ namespace OBREVEL.Droid
             // The Control check only logs; nothing else depends on a native control existing.
             if (this.Control != null) {
                 log.Invoke("this.Control <> null");
+            }
+            // Touches on this view reach the grid's touch events through the tracker.
+            if (e.OldElement != null) {
+                new TouchBindings.TouchDetacher(this).Invoke(touchHandler);
+            }
+            if (e.NewElement != null) {
+                var tracker = new TouchBindings.TouchTracker {
+                    @this = new FSharpRef<XGridRenderer>(this),
+                    touchMap = new FSharpRef<FSharpMap<string, Xamarin.Forms.Point>>(MapModule.Empty<string, Xamarin.Forms.Point>())
+                };
+                touchHandler = new TouchBindings.TouchHandlerFactory().Invoke(
+                    FSharpFunc<object, FSharpFunc<View.TouchEventArgs, Unit>>.FromConverter(sender => tracker));
+                new TouchBindings.TouchAttacher(this).Invoke(touchHandler);
             }
         }
 
