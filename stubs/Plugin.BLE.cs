@@ -171,15 +171,15 @@ namespace Plugin.BLE.Simulated
 
         public async Task StartScanningForDevicesAsync()
         {
-            scanStop = new CancellationTokenSource();
-            var stop = scanStop.Token;
+            var scan = scanStop = new CancellationTokenSource();
             IsScanning = true;
             await Task.Delay(5).ConfigureAwait(false);
             foreach (var device in InRange)
-                if (!stop.IsCancellationRequested) DeviceDiscovered?.Invoke(this, new DeviceEventArgs { Device = device });
-            try { await Task.Delay(ScanTimeout, stop).ConfigureAwait(false); }
+                if (!scan.IsCancellationRequested) DeviceDiscovered?.Invoke(this, new DeviceEventArgs { Device = device });
+            try { await Task.Delay(ScanTimeout, scan.Token).ConfigureAwait(false); }
             catch (TaskCanceledException) { }
-            IsScanning = false;
+            // A scan started since is still running.
+            if (scanStop == scan) IsScanning = false;
         }
 
         public Task StopScanningForDevicesAsync()

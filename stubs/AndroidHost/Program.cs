@@ -19,6 +19,8 @@ static class Program
   touch down X Y, touch move X Y, touch up
                  a finger on the touch area, X and Y in screen points (800 x 450)
   tilt X Y       tilt the phone: the accelerometer reads X and Y (in g)
+  radio add NAME, radio remove NAME, radio lose NAME
+                 a simulated peripheral comes into range, goes out of it, or loses its link
   wait MS        let MS milliseconds pass
   help, quit";
 
@@ -47,6 +49,7 @@ static class Program
                     case "answer": Answer(arg); break;
                     case "wait": Thread.Sleep(int.Parse(arg)); break;
                     case "touch": AndroidPlatform.Invoke(() => Touch(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries))); break;
+                    case "radio": Radio(arg.Split(' ', 2)); break;
                     case "tilt":
                         var g = arg.Split(' ').Select(float.Parse).ToArray();
                         Xamarin.Essentials.Accelerometer.Feed(new System.Numerics.Vector3(g[0], g[1], -1));
@@ -105,6 +108,19 @@ static class Program
         var scale = (float)Device.Info.ScalingFactor;
         (float x, float y) = args.Length > 2 ? (float.Parse(args[1]) * scale, float.Parse(args[2]) * scale) : (0f, 0f);
         view.DispatchTouchEvent(new Android.Views.MotionEvent(action, 0, (0, x, y)));
+    }
+
+    static void Radio(string[] args)
+    {
+        var radio = Plugin.BLE.Simulated.SimulatedRadio.Instance;
+        var device = args[0] == "add" ? null : radio.Find(args[1]) ?? throw new InvalidOperationException($"no peripheral '{args[1]}' in range");
+        switch (args[0])
+        {
+            case "add": radio.Add(Plugin.BLE.Simulated.SimulatedDevice.Create(args[1])); break;
+            case "remove": radio.Remove(device); break;
+            case "lose": radio.LoseConnection(device); break;
+            default: throw new InvalidOperationException("radio add|remove|lose NAME");
+        }
     }
 
     static IEnumerable<object> Items(ListView list) => (list.ItemsSource as IEnumerable)?.Cast<object>() ?? Enumerable.Empty<object>();

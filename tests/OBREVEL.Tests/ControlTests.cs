@@ -14,25 +14,26 @@ namespace OBREVEL.Tests
     /// The flying page, from the started app with a simulated drone connected.
     public class ControlTests : IDisposable
     {
-        static readonly SimulatedDrone drone = ConnectDrone("AT66-CTRL");
+        static readonly SimulatedDrone drone = new SimulatedDrone("AT66-CTRL");
         readonly ControlPage page;
 
         public ControlTests()
         {
             StartedApp.Home();
+            Connect(drone);
             StartedApp.Tap("controlButton");
             page = (ControlPage)StartedApp.Screen;
         }
 
         public void Dispose() => StartedApp.Home();
 
-        internal static SimulatedDrone ConnectDrone(string name)
+        /// Brings the drone into range and connects it, once the other devices are disconnected.
+        internal static void Connect(SimulatedDrone drone)
         {
-            var drone = new SimulatedDrone(name);
-            SimulatedRadio.Instance.Add(drone);
-            Ble.Current.Connect(drone);
+            if (!SimulatedRadio.Instance.InRange.Contains(drone)) SimulatedRadio.Instance.Add(drone);
+            foreach (var other in Ble.Current.OnConnectedDevices.Value.Where(d => d != drone).ToList()) Ble.Current.Disconnect(other);
+            if (drone.State != Plugin.BLE.Abstractions.DeviceState.Connected) Ble.Current.Connect(drone);
             WaitUntil(() => FlyControl.Current.WriteChar?.Value == drone.Write, "the drone's write characteristic");
-            return drone;
         }
 
         static int Value(byte[] frame, int at) => frame[at] << 8 | frame[at + 1];
@@ -150,13 +151,20 @@ namespace OBREVEL.Tests
         [Fact]
         public void InitOnADeviceWithoutTheServiceLeavesTheDroneLinkAsItWas()
         {
-            var before = FlyControl.Current.WriteChar;
+            StartedApp.Start();
+            var drone = new SimulatedDrone("AT66-KEEP");
+            ControlTests.Connect(drone);
+            bool IsVersionCommand(byte[] f) => f.Length == 3 && f[0] == SimulatedDrone.CommandHeader;
+            var versions = drone.Write.Written.Count(IsVersionCommand);
+
             var stranger = new SimulatedDevice("AT66-NOSERVICE");
             SimulatedRadio.Instance.Add(stranger);
             Ble.Current.Connect(stranger);
-            WaitUntil(() => Ble.Current.OnConnectedDevices.Value.Contains(stranger), "connected");
-            Assert.Same(before, FlyControl.Current.WriteChar);
-            Assert.True(FlyControl.Current.IsDeviceConnected);
+            // Init looks at each connected device in turn and asks for the version after each.
+            WaitUntil(() => drone.Write.Written.Count(IsVersionCommand) >= versions + 2, "both devices looked at");
+
+            Assert.Same(drone.Write, FlyControl.Current.WriteChar.Value);
+            Assert.Same(drone.Notify, FlyControl.Current.NotifyChar.Value);
             Ble.Current.Disconnect(stranger);
             SimulatedRadio.Instance.Remove(stranger);
         }

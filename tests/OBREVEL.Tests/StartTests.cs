@@ -50,13 +50,34 @@ namespace OBREVEL.Tests
             AndroidPlatform.Invoke(() => list.NotifyRowTapped(index, null));
             WaitUntil(() => StartedApp.Screen is ReadPage, "the read page");
             Assert.True(Ble.Current.IsConnected(new[] { "AT66_PICK" }));
+            WaitUntil(() => PlaneInfoViewModel.Current.BleImage == "ble_01.png", "the connected icon");
+            Assert.Equal(drone.Id.ToString(), AppRecord.LastDeviceId);
             Ble.Current.Disconnect(drone);
             SimulatedRadio.Instance.Remove(drone);
             SimulatedRadio.Instance.Remove(other);
         }
 
         [Fact]
-        public void TheHostStartsTheAppAndATapChangesThePage()
+        public void ALostDroneIsConnectedAgainAndNoRememberedDroneStartsNoScan()
+        {
+            StartedApp.Home();
+            var entrance = (EntrancePage)StartedApp.Screen;
+            var drone = new SimulatedDrone("AT66-BACK");
+            ControlTests.Connect(drone);
+            WaitUntil(() => AppRecord.LastDeviceId == drone.Id.ToString(), "the drone remembered");
+
+            SimulatedRadio.Instance.LoseConnection(drone);
+            WaitUntil(() => Ble.Current.IsConnected(new[] { "AT66-BACK" }), "the drone connected again");
+            entrance.StopReconnect();
+            Ble.Current.Disconnect(drone);
+            SimulatedRadio.Instance.Remove(drone);
+
+            AppRecord.LastDeviceId = "";
+            entrance.AutoConnect();
+            Assert.Null(entrance.scanDisposable);
+        }
+
+        static string RunHost(string prefs, params string[] lines)
         {
             var host = new ProcessStartInfo("dotnet", "AndroidHost.dll")
             {
@@ -65,18 +86,32 @@ namespace OBREVEL.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            host.Environment["OBREVEL_PREFS_DIR"] = Path.Combine(Path.GetTempPath(), "obrevel-host-test");
-            host.Environment["OBREVEL_BLE_DEVICES"] = "AT66_HOST";
+            host.Environment["OBREVEL_PREFS_DIR"] = prefs;
+            host.Environment["OBREVEL_BLE_DEVICES"] = "AT66-HOST,SPEAKER";
             using var process = Process.Start(host);
-            process.StandardInput.WriteLine("tap bleButton");
+            foreach (var line in lines) process.StandardInput.WriteLine(line);
             process.StandardInput.WriteLine("quit");
             var shown = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            return shown;
+        }
 
+        [Fact]
+        public void TheHostStartsTheAppATapChangesThePageAndTheNextStartReconnects()
+        {
+            var prefs = Path.Combine(Path.GetTempPath(), "obrevel-host-test-" + System.Guid.NewGuid());
+            var shown = RunHost(prefs, "tap bleButton", "wait 200", "tap AT66-HOST", "wait 300", "back", "back");
+
+            Assert.StartsWith("=== EntrancePage", shown.Substring(shown.IndexOf("===")));
+            Assert.Contains("ble_02.png", shown.Substring(0, shown.IndexOf("> tap bleButton")));
             var afterTap = shown.Substring(shown.IndexOf("> tap bleButton"));
-            Assert.Contains("=== EntrancePage", shown);
             Assert.Contains("=== ScanPage", afterTap);
-            Assert.Contains("AT66_HOST", afterTap);
+            Assert.Contains("[ListView deviceList] AT66-HOST" + System.Environment.NewLine, afterTap);
+            Assert.Contains("=== ReadPage", afterTap);
+            Assert.Contains("ble_01.png", shown.Substring(shown.LastIndexOf("> back")));
+
+            var restarted = RunHost(prefs);
+            Assert.Contains("[ImageButton bleButton] ble_01.png", restarted);
         }
     }
 }

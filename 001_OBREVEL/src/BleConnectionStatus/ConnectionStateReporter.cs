@@ -7,15 +7,6 @@ namespace BleConnectionStatus
 {
     internal static class ConnectionStateReporter
     {
-        /// <summary>
-        /// Runs once per app domain, so every reader shares this one view model.
-        /// </summary>
-        static ConnectionStateReporter()
-        {
-            PlaneInfoViewModel.currentInstance = new PlaneInfoViewModel();
-            PlaneInfoViewModel.staticInitState = 8;
-        }
-
         internal sealed class ScanTagLogger : FSharpFunc<string, Unit>
         {
             public string Tag;

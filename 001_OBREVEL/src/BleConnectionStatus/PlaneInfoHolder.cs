@@ -10,7 +10,6 @@ namespace BleConnectionStatus
             // One PlaneInfo is created here and shared; the type initializer guarantees it happens
             // only once.
             PlaneInfo.sharedInstance = new PlaneInfo();
-            PlaneInfo.planeInstanceLevel = 3;
         }
 
         internal sealed class PlaneTagLogger : FSharpFunc<string, Unit>

@@ -1,5 +1,7 @@
 using System;
+using System.Reactive.Linq;
 using App.Bridge;
+using BleConnectionStatus;
 using Common;
 using Microsoft.FSharp.Core;
 using Xamarin.Forms;
@@ -14,6 +16,15 @@ namespace OBREVEL
             MainPage = new NavigationPage(new EntrancePage());
             var ble = Common.Ble.Ble.Current;
             FlyControl.Current.Boot();
+            // The drone connected is remembered, and the Bluetooth and battery icons follow it.
+            ble.OnConnectedDevices.Where(Bridges.HasDevices.Invoke).Select(Bridges.FirstDevice.Invoke)
+                .Where(Bridges.DevicePrefixFilter.Invoke).Subscribe(new Bridges.LastDeviceSaver("App").Invoke);
+            var icons = new ConnectionStateReporter.ConnectedDeviceHandler
+            {
+                viewModel = PlaneInfoViewModel.Current,
+                log = new ConnectionStateReporter.ScanTagLogger("ConnectionState"),
+            };
+            ble.OnConnectedDevices.Subscribe(ds => Device.BeginInvokeOnMainThread(() => icons.Invoke(ds)));
             RxPublisher.OnEvent.Subscribe(Bridges.RouteEventAction.Invoke);
             new Bridges.UnhandledExceptionSubscriber(AppDomain.CurrentDomain).Invoke(
                 new Bridges.UnhandledExceptionHandlerFactory().Invoke(
