@@ -181,6 +181,7 @@ static class Program
         ListView list => string.Join(" | ", Items(list).Select(ItemText)),
         OBREVEL.ControlPadView pad => $"stick x {pad.PadRatioX:0.00}, y {pad.PadRatioY:0.00}",
         OBREVEL.SeekBarView bar => $"{bar.Num} of {bar.Min}..{bar.Max}",
+        OBREVEL.LevelBoxView box => box.IsLocked ? "(level, locked)" : "(level)",
         _ => null
     };
 

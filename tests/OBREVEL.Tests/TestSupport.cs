@@ -19,10 +19,10 @@ namespace OBREVEL.Tests
             Environment.SetEnvironmentVariable("OBREVEL_PREFS_DIR", prefs);
         }
 
-        /// Waits up to five seconds for what the radio, the timers or the UI thread do.
-        public static void WaitUntil(Func<bool> condition, string what)
+        /// Waits (five seconds unless told) for what the radio, the timers or the UI thread do.
+        public static void WaitUntil(Func<bool> condition, string what, int seconds = 5)
         {
-            var deadline = DateTime.Now.AddSeconds(5);
+            var deadline = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
                 if (DateTime.Now > deadline) throw new TimeoutException("waited for " + what);

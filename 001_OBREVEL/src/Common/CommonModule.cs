@@ -25,3 +25,12 @@ namespace Common
         public static void RunOnMainThread(Action action) => Device.BeginInvokeOnMainThread(action);
     }
 }
+
+namespace Common
+{
+    public static class Util
+    {
+        /// A number with two decimals: 12 gives "12.00".
+        public static string Format2Float(int value) => value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+    }
+}

@@ -1,8 +1,10 @@
 using System;
+using System.Linq;
+using System.Reactive.Linq;
 using Common;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using FoundationBle;
-using FoundationBle.Extensions;
 
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
@@ -12,6 +14,35 @@ namespace OBREVEL
     public partial class GameLevelPage : ContentPage
     {
         internal FSharpFunc<string, Unit> log;
+
+        public GameLevelPage()
+        {
+            this.LoadFromXaml(typeof(GameLevelPage));
+            log = FuncConvert.FromAction<string>(msg => DLog.TagD("===>", "GameLevelPage", msg));
+            boxes = ListModule.OfSeq(new[] { "level1Box", "level2Box", "level3Box", "level4Box" }.Select(this.FindByName<LevelBoxView>));
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            UpdateState();
+            levelDisposable = FSharpOption<IDisposable>.Some(RxPublisher.OnEvent
+                .Where(e => e.name == EventName.LevelPassed.ToString())
+                .Subscribe(e => Device.BeginInvokeOnMainThread(UpdateState)));
+        }
+
+        /// <summary>
+        /// Shows one level's box: its name with the best time and the stars earned, and locked
+        /// until the level before it is passed.
+        /// </summary>
+        public static void UpdateLevelState(GameLevelPage page, int index, LevelBoxView box, int score, int[] starLockStateList, ushort[] tolerances)
+        {
+            box.IsLocked = index > AppRecord.LevelPassed;
+            var stars = new string('*', starLockStateList.Count(state => state == 0));
+            var name = string.Format(I18n.LevelFormat, index + 1);
+            box.LevelText = score > 0 ? $"{name} {Common.Util.Format2Float(score / 1000)}s {stars}" : name;
+            box.LevelImage = box.IsLocked ? "level_locked.png" : $"level_{index + 1}.png";
+        }
 
         /// <summary>
         /// gameLevel1Selected

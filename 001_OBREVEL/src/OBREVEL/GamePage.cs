@@ -4,7 +4,8 @@ using System.Reactive.Linq;
 using Xamarin.Forms;
 using Plugin.SimpleAudioPlayer;
 using Microsoft.FSharp.Core;
-using AT66Data;
+using FoundationBle;
+using Plugin.Hud;
 
 namespace OBREVEL
 {
@@ -17,7 +18,7 @@ namespace OBREVEL
         internal int level = 2;
 
         [field: NonSerialized]
-        internal FSharpFunc<string, Microsoft.FSharp.Core.Unit> log = Common.log;
+        internal FSharpFunc<string, Microsoft.FSharp.Core.Unit> log = Common.CommonModule.log;
 
         [field: NonSerialized]
         internal Xamarin.Forms.Button startButton;
@@ -43,6 +44,16 @@ namespace OBREVEL
         [field: NonSerialized]
         internal LevelRule rule;
 
+        public GamePage()
+        {
+            startButton = this.FindByName<Button>("startButton");
+            snackBar = this.FindByName<StackLayout>("snackBar");
+            nextButton = this.FindByName<Button>("nextButton");
+            snackMessageLabel = this.FindByName<Label>("snackMessageLabel");
+            historyLabel = this.FindByName<Label>("historyLabel");
+            currentLabel = this.FindByName<Label>("currentLabel");
+        }
+
         protected override void OnAppearing()
         {
             base.OnAppearing();
@@ -55,7 +66,7 @@ namespace OBREVEL
             base.OnDisappearing();
 
             // Stops the level timer, so a run cannot finish after the page has left the screen.
-            rule.Stop();
+            rule?.Stop();
         }
 
         public void DisplayTime()
@@ -82,7 +93,8 @@ namespace OBREVEL
             // while DisplayTime sets a label directly.
             this.rule.OnSuccess = FuncConvert.FromAction<int>((time) =>
             {
-                AppRecord.SaveHistorySpeed(level, time);
+                FlyData.Store.passLevel((FlyState.Level)level, time);
+                EventExtensions.PublishEvent(EventName.LevelPassed, level);
 
                 Device.BeginInvokeOnMainThread(() =>
                 {
@@ -98,7 +110,8 @@ namespace OBREVEL
 
             this.rule.OnFailed = FuncConvert.FromAction<string>((reason) =>
             {
-                Xamarin.Forms.DependencyService.Get<IToast>().Show(reason);
+                CrossHud.Current.ShowToast(reason ?? I18n.LevelFail);
+                Device.BeginInvokeOnMainThread(() => this.startButton.IsVisible = true);
 
                 audioPlayer.Play();
 
@@ -106,7 +119,8 @@ namespace OBREVEL
             });
 
             // The running timer reports milliseconds, and the label shows whole seconds.
-            rule.Start(FuncConvert.FromAction<int>(time => this.currentLabel.Text = Common.Util.Format2Float(time / 1000)));
+            rule.OnStep = FuncConvert.FromAction<int>(time => this.currentLabel.Text = Common.Util.Format2Float(time / 1000));
+            rule.Start(FuncConvert.FromFunc<Microsoft.FSharp.Core.Unit, Tuple<ControlPadInfo, ControlPadInfo>>(_ => Tuple.Create(this.LeftPad.PadInfo, this.RightPad.PadInfo)));
         }
 
         public void ShowSnackBar(int t)

@@ -42,6 +42,24 @@ namespace OBREVEL
             declaringType: typeof(LevelBoxView),
             defaultValue: default(bool));
 
+        public string LevelImage
+        {
+            get => (string)GetValue(LevelImageProperty);
+            set => SetValue(LevelImageProperty, value);
+        }
+
+        public bool IsLocked
+        {
+            get => (bool)GetValue(IsLockedProperty);
+            set => SetValue(IsLockedProperty, value);
+        }
+
+        public string LevelText
+        {
+            get => (string)GetValue(LevelTextProperty);
+            set => SetValue(LevelTextProperty, value);
+        }
+
         public static readonly BindableProperty LevelTextProperty = BindableProperty.Create(
             propertyName: "LevelText",
             returnType: typeof(string),

@@ -18,7 +18,14 @@ namespace OBREVEL
         internal int checkInterval;
         internal FSharpOption<IDisposable> intervalDisposable;
         internal FSharpFunc<int, Unit> successCallback;
-        internal FSharpFunc<Unit, Unit> failCallback;
+        internal FSharpFunc<string, Unit> failCallback;
+
+        /// <summary>Samples every 100 ms.</summary>
+        protected LevelRule()
+        {
+            log = Common.CommonModule.log;
+            checkInterval = 100;
+        }
 
         /// <summary>[Signature: OBREVEL.LevelRule：(int -&gt; unit)] </summary>
         public FSharpFunc<int, Unit> OnSuccess
@@ -33,8 +40,8 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：(unit -&gt; unit)] </summary>
-        public FSharpFunc<Unit, Unit> OnFailed
+        /// <summary>[Signature: OBREVEL.LevelRule：(string -&gt; unit)] </summary>
+        public FSharpFunc<string, Unit> OnFailed
         {
             get
             {
@@ -101,8 +108,8 @@ namespace OBREVEL
             // from.
             rule.startTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
             rule.Prepare(rule.startTime);
-            // Ticks stop once Timeout passes; no callback is invoked when that happens, and the
-            // subscription is kept until the next Stop or Start.
+            // Ticks stop once Timeout passes, and the run ends as failed. Each tick reports the time
+            // run so far to OnStep.
             rule.intervalDisposable =
                 FSharpOption<IDisposable>.Some(
                     ObservableExtensions.Subscribe<long>(
@@ -112,7 +119,11 @@ namespace OBREVEL
                                 (DateTimeOffset.Now.ToUnixTimeMilliseconds() - rule.startTime) <
                                 rule.Timeout),
                         (long tick) =>
-                            rule.Check(tick, judge.Invoke(null))));
+                        {
+                            rule.stepCallback?.Invoke((int)(DateTimeOffset.Now.ToUnixTimeMilliseconds() - rule.startTime));
+                            rule.Check(tick, judge.Invoke(null));
+                        },
+                        () => rule.OnFailed.Invoke(null)));
         }
 
         /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
@@ -127,15 +138,12 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：int] </summary>
-        internal int checkIntervalMs;
-
         /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; int] </summary>
         public int CheckInterval
         {
             get
             {
-                return checkIntervalMs;
+                return checkInterval;
             }
         }
 
@@ -151,7 +159,7 @@ namespace OBREVEL
         /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
         public void StepPrompt()
         {
-            Util.__ndf34fad6f4dbfd187d1dc6d5(FSharpOption<int>.Some(100));
+            Util.Vibrate(FSharpOption<int>.Some(100));
         }
     }
 }

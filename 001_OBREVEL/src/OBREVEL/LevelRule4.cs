@@ -67,8 +67,9 @@ namespace OBREVEL
                     FSharpFunc<double, bool>.FromConverter(
                         new Converter<double, bool>(angle => rule.CheckAngle(Math.Abs(angle), 180))),
                     ListModule.OfSeq<double>(rule.lBuffer));
-            FSharpList<double> leftList = partition.Item2;
-            FSharpList<double> rightList = partition.Item1;
+            // Item1 holds the samples near 180, a stick pushed left.
+            FSharpList<double> leftList = partition.Item1;
+            FSharpList<double> rightList = partition.Item2;
             if (Math.Abs((rightList.Length - leftList.Length)) >= rule.directionOffset)
             {
                 if (rightList.Length >= rule.directionOffset &&

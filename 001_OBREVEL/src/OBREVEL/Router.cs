@@ -23,6 +23,8 @@ namespace OBREVEL {
                     case EventName.ScanToEntrance: navigation.PopToRootAsync(); break;
                     case EventName.OpenScan: PushScanPage.Invoke(); break;
                     case EventName.EntranceToControl: navigateTo(new ControlPage()); break;
+                    case EventName.EntranceToGameLevel: navigateTo(new GameLevelPage()); break;
+                    case EventName.GameLevelToGame: navigateTo(new GamePage { level = (int)routeEvent.message.Value }); break;
                 }
             });
         }

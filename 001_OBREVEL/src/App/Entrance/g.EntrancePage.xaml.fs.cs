@@ -327,7 +327,7 @@ namespace App.Entrance
         if (FlyControl.Current.IsDeviceConnected)
           return;
 
-        Util.Delay(1000, new AutoConnectThunk(this.Page));
+        OBREVEL.Util.Delay(1000, new AutoConnectThunk(this.Page));
       }
     }
 
