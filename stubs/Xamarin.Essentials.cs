@@ -44,6 +44,12 @@ namespace Xamarin.Essentials
         public static void Set(string key, int value) => Write(key, value.ToString());
     }
 
+    public static class FileSystem
+    {
+        /// The app's own data folder: the preferences' folder.
+        public static string AppDataDirectory => Path.GetDirectoryName(Preferences.FilePath);
+    }
+
     public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted }
 
     public static class Permissions

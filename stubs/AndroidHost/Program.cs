@@ -21,6 +21,8 @@ static class Program
   tilt X Y       tilt the phone: the accelerometer reads X and Y (in g)
   radio add NAME, radio remove NAME, radio lose NAME
                  a simulated peripheral comes into range, goes out of it, or loses its link
+  js NAME JSON   the page's script calls Bridge.sendMsgToApp(NAME, JSON) on the web view shown
+  js goBack      the page's script calls Bridge.goBack()
   wait MS        let MS milliseconds pass
   help, quit";
 
@@ -50,6 +52,7 @@ static class Program
                     case "wait": Thread.Sleep(int.Parse(arg)); break;
                     case "touch": AndroidPlatform.Invoke(() => Touch(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries))); break;
                     case "radio": Radio(arg.Split(' ', 2)); break;
+                    case "js": Script(arg.Split(' ', 2)); break;
                     case "tilt":
                         var g = arg.Split(' ').Select(float.Parse).ToArray();
                         Xamarin.Essentials.Accelerometer.Feed(new System.Numerics.Vector3(g[0], g[1], -1));
@@ -108,6 +111,16 @@ static class Program
         var scale = (float)Device.Info.ScalingFactor;
         (float x, float y) = args.Length > 2 ? (float.Parse(args[1]) * scale, float.Parse(args[2]) * scale) : (0f, 0f);
         view.DispatchTouchEvent(new Android.Views.MotionEvent(action, 0, (0, x, y)));
+    }
+
+    /// The web page's script calls the Bridge object the renderer gave it, on the web view's own thread.
+    static void Script(string[] args)
+    {
+        var webView = AndroidPlatform.Invoke(() => Visible(AndroidPlatform.CurrentPage).OfType<WebView>().First());
+        var native = (Android.Webkit.WebView)AndroidPlatform.RendererOf(webView).NativeView;
+        var bridge = (OBREVEL.Droid.JsBridge)native.JavascriptInterfaces["Bridge"];
+        if (args[0] == "goBack") bridge.GoBack();
+        else bridge.SendMsgToApp(args[0], args.Length > 1 ? args[1] : "{}");
     }
 
     static void Radio(string[] args)
@@ -181,9 +194,17 @@ static class Program
         ListView list => string.Join(" | ", Items(list).Select(ItemText)),
         OBREVEL.ControlPadView pad => $"stick x {pad.PadRatioX:0.00}, y {pad.PadRatioY:0.00}",
         OBREVEL.SeekBarView bar => $"{bar.Num} of {bar.Min}..{bar.Max}",
+        OBREVEL.HybridWebView web => WebPage(web),
         OBREVEL.LevelBoxView box => box.IsLocked ? "(level, locked)" : "(level)",
         _ => null
     };
+
+    static string WebPage(WebView web)
+    {
+        if (AndroidPlatform.RendererOf(web)?.NativeView is not Android.Webkit.WebView native) return "(not rendered)";
+        var scripts = native.EvaluatedScripts;
+        return $"{native.Url}, {scripts.Count} scripts run" + (scripts.Count > 0 ? $", last: {scripts[^1]}" : "");
+    }
 
     static string Source(ImageSource source) => source is FileImageSource file ? file.File : source?.ToString();
 }

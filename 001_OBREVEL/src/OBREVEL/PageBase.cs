@@ -44,6 +44,7 @@ namespace OBREVEL
         UPDATE_PROGRESS = 1538,
         UPDATE_START = 1539,
         UPDATE_DOWNLOAD_FAIL = 1540,
+        SaveProject = 1792,
     }
 
     public delegate void XTouchEventHandler(object sender, XTouchEventArgs e);

@@ -15,6 +15,7 @@ using System.Reactive.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Concurrency;
 using Microsoft.FSharp.Core;
+using Xamarin.Forms.Xaml;
 
 namespace OBREVEL
 {
@@ -23,6 +24,24 @@ namespace OBREVEL
         internal FSharpFunc<string, Unit> log;
 
         internal Grid maskView;
+
+        public ProgramPage()
+        {
+            this.LoadFromXaml(typeof(ProgramPage));
+            log = FuncConvert.FromAction<string>(msg => DLog.TagD("===>", "ProgramPage", msg));
+            maskView = this.FindByName<Grid>("maskView");
+            saveDir = Path.Combine(FileSystem.AppDataDirectory, "projects");
+            Directory.CreateDirectory(saveDir);
+            sendData = FlyControl.Current.SendData;
+        }
+
+        /// <summary>
+        /// The editor's project is loaded: the loading mask goes away.
+        /// </summary>
+        internal void LoadMapScript()
+        {
+            maskView.IsVisible = false;
+        }
 
         public void Clicked(Object o, EventArgs e)
         {
@@ -63,10 +82,14 @@ namespace OBREVEL
             // two event handlers or two timers running.
             this.StopListen();
             this.disposeBag = FSharpOption<CompositeDisposable>.Some(new CompositeDisposable());
-            // Every command sent from the script page arrives through this subscription, so each
-            // event's Data must be a Tuple<string, string> of call name and JSON, or the cast in
-            // ParseJsCall throws.
-            RxPublisher.OnEvent.Subscribe(new Action<RxEvent>(rxEvent => this.ParseJsCall(rxEvent.Data))).DisposeWith(this.disposeBag.Value); 
+            // Every command sent from the script page arrives through this subscription as a
+            // SendMsgToApp event whose Data is a Tuple<string, string> of call name and JSON. A
+            // call that fails is logged, and the page goes on listening.
+            RxPublisher.OnEvent.Where(rxEvent => rxEvent.name == EventName.SendMsgToApp.ToString()).Subscribe(new Action<RxEvent>(rxEvent =>
+            {
+                try { this.ParseJsCall(rxEvent.Data); }
+                catch (Exception e) { this.log.Invoke($"js call failed: {e.Message}"); }
+            })).DisposeWith(this.disposeBag.Value);
 
             // Pushes the current flight values to the script page once a second while the page is
             // listening; the error handler swallows failures so the timer does not report them.
@@ -85,7 +108,7 @@ namespace OBREVEL
         /// </summary>
         public void UpdateFlyData()
         {
-            // Reads the sendData field, not FlyControl.Current.SendData, which is the object the
+            // Reads the sendData field, the same packet as FlyControl.Current.SendData, which the
             // script commands change.
             FlySendData data = this.sendData;
             Dictionary<string, int> map = data.toMap();
