@@ -224,7 +224,8 @@ namespace Plugin.BLE.Simulated
         }
 
         /// A peripheral of the given name; the kinds of device the project talks to get their services.
-        public static SimulatedDevice Create(string name) => SimulatedDrone.IsDroneName(name) ? new SimulatedDrone(name) : new SimulatedDevice(name);
+        public static SimulatedDevice Create(string name) =>
+            SimulatedDrone.IsDroneName(name) ? new SimulatedDrone(name) : SimulatedPad.IsPadName(name) ? new SimulatedPad(name) : new SimulatedDevice(name);
 
         public Guid Id { get; }
         public string Name { get; }
@@ -244,6 +245,9 @@ namespace Plugin.BLE.Simulated
         public SimulatedCharacteristic Characteristic(Guid id) => Services.SelectMany(s => s.Characteristics).First(c => c.Id == id);
 
         public override string ToString() => Name;
+
+        /// A 16-bit Bluetooth id on the Bluetooth base UUID.
+        protected static Guid BluetoothId(string shortId) => Guid.Parse($"0000{shortId}-0000-1000-8000-00805f9b34fb");
     }
 
     public class SimulatedService : IService

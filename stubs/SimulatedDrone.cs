@@ -23,8 +23,6 @@ namespace Plugin.BLE.Simulated
         public static bool IsDroneName(string name) =>
             new[] { "AT66", "APEX_UART" }.Any(p => name.StartsWith(p, StringComparison.OrdinalIgnoreCase));
 
-        static Guid BluetoothId(string shortId) => Guid.Parse($"0000{shortId}-0000-1000-8000-00805f9b34fb");
-
         public SimulatedCharacteristic Write => Characteristic(WriteId);
         public SimulatedCharacteristic Notify => Characteristic(NotifyId);
         public byte[] Version { get; set; } = { 1, 0 };

@@ -21,6 +21,8 @@ static class Program
   tilt X Y       tilt the phone: the accelerometer reads X and Y (in g)
   radio add NAME, radio remove NAME, radio lose NAME
                  a simulated peripheral comes into range, goes out of it, or loses its link
+  radio notify NAME HEX
+                 the command pad NAME notifies the bytes HEX
   js NAME JSON   the page's script calls Bridge.sendMsgToApp(NAME, JSON) on the web view shown
   js goBack      the page's script calls Bridge.goBack()
   wait MS        let MS milliseconds pass
@@ -78,7 +80,8 @@ static class Program
 
     static void Tap(string name)
     {
-        var page = AndroidPlatform.CurrentPage;
+        // A popup on screen takes the taps.
+        var page = (Page)Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.LastOrDefault() ?? AndroidPlatform.CurrentPage;
         var target = Visible(page).FirstOrDefault(e =>
             page.FindByName(name) == e || e.StyleId == name || TextOf(e) == name || e is ListView l && Items(l).Any(i => ItemText(i) == name));
         switch (target)
@@ -126,12 +129,16 @@ static class Program
     static void Radio(string[] args)
     {
         var radio = Plugin.BLE.Simulated.SimulatedRadio.Instance;
-        var device = args[0] == "add" ? null : radio.Find(args[1]) ?? throw new InvalidOperationException($"no peripheral '{args[1]}' in range");
+        var device = args[0] == "add" || args[0] == "notify" ? null : radio.Find(args[1]) ?? throw new InvalidOperationException($"no peripheral '{args[1]}' in range");
         switch (args[0])
         {
             case "add": radio.Add(Plugin.BLE.Simulated.SimulatedDevice.Create(args[1])); break;
             case "remove": radio.Remove(device); break;
             case "lose": radio.LoseConnection(device); break;
+            case "notify":
+                var words = args[1].Split(' ', 2);
+                ((Plugin.BLE.Simulated.SimulatedPad)radio.Find(words[0])).Notify.Notify(Convert.FromHexString(words[1]));
+                break;
             default: throw new InvalidOperationException("radio add|remove|lose NAME");
         }
     }
@@ -177,6 +184,11 @@ static class Program
         {
             var last = drone.Flights.LastOrDefault();
             if (last != null) Console.WriteLine($"  (drone {drone.Name} last received) {Plugin.BLE.Simulated.SimulatedDrone.Describe(last)}");
+        }
+        foreach (var pad in Plugin.BLE.Simulated.SimulatedRadio.Instance.InRange.OfType<Plugin.BLE.Simulated.SimulatedPad>())
+        {
+            var last = pad.Write.Written.LastOrDefault();
+            if (last != null) Console.WriteLine($"  (pad {pad.Name} last received, {pad.Write.Written.Count} writes) {Convert.ToHexString(last)}");
         }
         foreach (var dialog in AndroidPlatform.Dialogs)
         {

@@ -16,6 +16,7 @@ namespace OBREVEL
             MainPage = new NavigationPage(new EntrancePage());
             var ble = Common.Ble.Ble.Current;
             FlyControl.Current.Boot();
+            CommandPadControl.Current.Boot();
             // The drone connected is remembered, and the Bluetooth and battery icons follow it.
             ble.OnConnectedDevices.Where(Bridges.HasDevices.Invoke).Select(Bridges.FirstDevice.Invoke)
                 .Where(Bridges.DevicePrefixFilter.Invoke).Subscribe(new Bridges.LastDeviceSaver("App").Invoke);

@@ -1,4 +1,6 @@
 using Common;
+using Common.Ble;
+using Common.Ble.Ext;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using System;
@@ -22,7 +24,42 @@ namespace OBREVEL {
     ICharacteristic notifyChar = null;
     IDisposable notifyDisposable = null;
     
+    /// <summary>The pad's serial service and its write and notify characteristics.</summary>
+    static readonly Guid ServiceId = AppConfig.MakeGuid("ffe0");
+    static readonly Guid WriteCharId = AppConfig.MakeGuid("ffe1");
+    static readonly Guid NotifyCharId = AppConfig.MakeGuid("ffe2");
+
+    /// <summary>Raised with true once a pad is connected and set up, with false once it is gone.</summary>
+    public event EventHandler<bool> ConnectionStatusChanged;
+
+    /// <summary>
+    /// Follows the connected pad: its write and notify characteristics are looked up and listened
+    /// to, and forgotten when the pad disconnects.
+    /// </summary>
     public void Boot(){
+      if(disposeBag != null) return;
+      disposeBag = new CompositeDisposable();
+      disposeBag.Add(Ble.Current.OnConnectedDevices.Subscribe(ds => {
+        var pad = Ble.Current.GetConnected(AppConfig.BLE_PAD_PREFIXES);
+        if(pad != null && service == null){
+          var found = pad.Value.GetServices().Find(s => s.Id == ServiceId);
+          if(found == null) return;
+          service = found.Value;
+          var chars = service.GetCharacteristics().ToList();
+          writeChar = chars.FirstOrDefault(c => c.Id == WriteCharId);
+          notifyChar = chars.FirstOrDefault(c => c.Id == NotifyCharId);
+          log($"pad connected: {pad.Value.Name}");
+          StartListen();
+          ConnectionStatusChanged?.Invoke(this, true);
+        }else if(pad == null && service != null){
+          stopListen();
+          service = null;
+          writeChar = null;
+          notifyChar = null;
+          log("pad disconnected");
+          ConnectionStatusChanged?.Invoke(this, false);
+        }
+      }));
     }
     
     public void StartListen(){

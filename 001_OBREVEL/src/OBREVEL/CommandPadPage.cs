@@ -14,16 +14,12 @@ using Rg.Plugins.Popup.Events;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Microsoft.FSharp.Core;
+using Common.Models;
 
 namespace OBREVEL {
   public partial class CommandPadPage : ContentPage {
-    Grid maskView;
-
     CompositeDisposable disposeBag = null;
     IDisposable writeDisposable = null;
-
-    bool isAsking = false;
-    bool isShowingScanner = false;
 
     CommandPadControl padControl;
     
@@ -45,6 +41,22 @@ namespace OBREVEL {
       StopWrite();
     }
 
+    /// The page's script messages go to ParseJsCall, the popup handlers follow the scanner, and the
+    /// pad's connection is watched.
+    public void StartListen(){
+      StopListen();
+      disposeBag = new CompositeDisposable();
+      disposeBag.Add(RxPublisher.OnEvent.Where(e => e.name == EventName.SendMsgToApp.ToString()).Subscribe(e => {
+        try { ParseJsCall(e.Data); }
+        catch (Exception err) { log($"js call failed: {err.Message}"); }
+      }));
+      onScanPushed = (sender, args) => isShowingScanner = true;
+      onScanPopped = (sender, args) => isShowingScanner = false;
+      PopupNavigation.Instance.Pushed += onScanPushed;
+      PopupNavigation.Instance.Popped += onScanPopped;
+      listenConnection();
+    }
+
     public void StopListen(){
       var inst = PopupNavigation.Instance;
       inst.Popped -= onScanPopped;
@@ -52,10 +64,6 @@ namespace OBREVEL {
       inst.Pushed -= onScanPushed;
       disposeBag?.Dispose();
       disposeBag = null;
-    }
-    
-    void log(string msg){
-      DLog.TagD("CommandPadPage", msg);
     }
     
     //-- js interface call --
@@ -110,7 +118,7 @@ namespace OBREVEL {
             var dataName = res["name"].Value<string>();
             var values = res["values"];
             log($"name: {dataName}, values: {values}");
-            // The whole JSON text is passed on and decoded as hex, not the parsed name or values.
+            // The whole command JSON is passed on; CmdPadSendData turns it into the pad's bytes.
             StartWrite(data);
             return;
 
@@ -139,7 +147,7 @@ namespace OBREVEL {
       // Sends the same bytes 10 times, one every 50 ms, about half a second in all.
       writeDisposable = Observable.Interval(TimeSpan.FromMilliseconds(50f))
         .Take(10).Subscribe(_ => {
-        CommandPadControl.Current.WriteData(jsonStr.FromHexStr());
+        CommandPadControl.Current.WriteData(CmdPadSendData.ParseWriteCmd(jsonStr));
       });
     }
     
@@ -148,7 +156,7 @@ namespace OBREVEL {
     }
     
     public void AskIsDisconnected(){
-      // isAsking is never cleared here, so the prompt shows at most once per page instance.
+      // isAsking is cleared once the prompt is answered, so one prompt shows at a time.
       if(isAsking) return;
 
       if(isShowingScanner || Ble.Current.IsConnected(AppConfig.BLE_PAD_PREFIXES)){
@@ -156,30 +164,7 @@ namespace OBREVEL {
       }
       
       isAsking = true;
-      DoAsyncTask.V(async () => {
-        var btn = await MsgBox.ShowConfirm("Alert", "Connection has been disconnected, do you want to reconnect to CommandPad?", "Reconnect", "Cancel");
-        if(btn == MsgBtn.POSITIVE){
-          openScanner();
-        }
-      });
-    }
-    
-    public void CheckPermissions(){
-      log("start check permissions");
-      DoAsyncTask.V(async () => {
-        var status = await TryRequestPermission(Permission.LocationWhenInUse);
-        log($"check permission: {status}");
-        status = await TryRequestPermission(Permission.LocationAlways);
-        log($"check permission: {status}");
-        status = await TryRequestPermission(Permission.LocationWhenInUse);
-        log($"check permission: {status}");
-        status = await TryRequestPermission(Permission.Location);
-        log($"check permission: {status}");
-        status = await TryRequestPermission(Permission.Storage);
-        log($"check permission: {status}");
-        status = await TryRequestPermission(Permission.Sensors);
-        log($"check permission: {status}");
-      });
+      _ = ConnectionPromptAsync();
     }
     
     void listenConnection(){

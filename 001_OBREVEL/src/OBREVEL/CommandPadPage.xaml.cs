@@ -4,23 +4,14 @@ using System.Threading.Tasks;
 using Common;
 using Common.Ble;
 using Common.Helpers;
-using Common.Watches;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using com.apex.device.at66;
 using Xamarin.Essentials;
 using Plugin.Hud;
 using Plugin.Hud.Abstractions;
-using Common.Models;
-using Plugin.BLE.Abstractions.Exceptions;
-using OBREVEL.Helpers;
 using Plugin.BLE.Abstractions.Contracts;
-using Newtonsoft.Json;
-using AT66Data;
-using AT66Data.KitHelpers.Models;
-using OBREVEL.ReactiveRings;
 using Rg.Plugins.Popup.Services;
-using Review.ExtraControls.Decorators;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
 using Microsoft.FSharp.Core;
@@ -43,7 +34,6 @@ namespace OBREVEL
             InitializeComponent();
 
             webview.Source = Device.OnPlatform(iOS: "html/padwebview.bundle/en/index.html", Android: "file:///android_asset/en/index.html", WinPhone: "en/index.html");
-            webview.RegisterAction(OnEvent);
 
             // These handlers fire for every popup on the shared navigation stack, not only the
             // scanner, so isShowingScanner follows any push or pop.
@@ -58,6 +48,9 @@ namespace OBREVEL
                 log($"scan popped");
                 isShowingScanner = false;
             };
+
+            padControl = CommandPadControl.Current;
+            initListener();
         }
 
         void openScanner()
@@ -162,7 +155,7 @@ namespace OBREVEL
                                                                                                 // the connection prompt still follows a denied
                                                                                                 // request.
                                                                                                 AskIsDisconnected();
-                                                                                            }).RunSynchronously();
+                                                                                            });
                     });
                 }
             });
@@ -177,79 +170,6 @@ namespace OBREVEL
             updateWebPadConnection(Ble.Current.GetConnected(AppConfig.BLE_PAD_PREFIXES) != null);
 
             CheckPermissions();
-        }
-
-        /// <summary>
-        /// The value is sent to the page as its ToString text, so a bool arrives as "True" or
-        /// "False".
-        /// </summary>
-        public void updateWebPadConnection<T>(T isConnected)
-        {
-            async Task work()
-            {
-                var m = new DecoratorMessage()
-                {
-                    sender = padHtmlId,
-                    type = EventName.WebPadConnectionChange.ToString(),
-                    data = isConnected.ToString(),
-                };
-                // The serialized message is embedded as a JavaScript object literal and
-                // stringified again in the page before SendMSG receives it.
-                var s = $@"
-(function(){{
-    SendMSG(JSON.stringify({JsonConvert.SerializeObject(m)}));
-}})();
-";
-                await webview.EvaluateJavascriptAsync(s);
-            }
-            // Fire-and-forget; the caller is not blocked on script evaluation and does not see its
-            // errors.
-            Async.Start(work());
-        }
-
-        void OnEvent(Common.RxEvent e)
-        {
-            var name = e.name;
-            var message = e.message;
-
-            log($"OnEvent name: {name}, message: {message}");
-
-            EventName n;
-            // Case-sensitive parse; unknown event names are ignored.
-            if (Enum.TryParse(name, false, out n))
-            {
-                switch (n)
-                {
-                    case EventName.Back: // 返回按键
-                        _ = Device.InvokeOnMainThreadAsync(() =>
-                        {
-                            maskView.IsVisible = false;
-                        });
-                        break;
-                    case EventName.WriteCmd:
-                        ParseJsCall(message);
-                        break;
-                    default:
-                        break;
-                }
-            }
-        }
-
-
-        void ParseJsCall(FSharpOption<object> message)
-        {
-            // F# represents None as null, so a null message is the empty option and nothing is
-            // written to the pad.
-            if (message == null) return;
-
-            {
-                var jsonStr = message.Value?.ToString();
-
-                var bs = CmdPadSendData.ParseWriteCmd(jsonStr);
-                log(string.Join(", ", bs.Select(b => b.ToString())));
-
-                padControl.WriteData(bs);
-            }
         }
     }
 }
