@@ -192,7 +192,7 @@ static class Program
         }
         foreach (var dialog in AndroidPlatform.Dialogs)
         {
-            if (dialog is AlertArguments alert) Console.WriteLine($"  (alert) {alert.Title}: {alert.Message} [{alert.Accept}/{alert.Cancel}]");
+            if (dialog is AlertArguments alert) Console.WriteLine($"  (alert) {alert.Title}: {alert.Message} [{string.Join("/", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}]");
             if (dialog is PromptArguments prompt) Console.WriteLine($"  (prompt) {prompt.Title}: {prompt.Message} [{prompt.Accept}/{prompt.Cancel}]");
         }
     });

@@ -73,6 +73,7 @@ namespace OBREVEL.Tests
             SimulatedRadio.Instance.Remove(drone);
 
             AppRecord.LastDeviceId = "";
+            entrance.StopScan();
             entrance.AutoConnect();
             Assert.Null(entrance.scanDisposable);
         }

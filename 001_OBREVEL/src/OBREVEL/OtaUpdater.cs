@@ -73,7 +73,7 @@ namespace OBREVEL
 
         private void HandleResponse(byte[] bs)
         {
-            log(string.Format("response: {0}", Util.ToHexString(bs)));
+            log(string.Format("response: {0}", bs.ToHexStr()));
             int valueLength = bs.Length;
             if (valueLength > 1)
             {

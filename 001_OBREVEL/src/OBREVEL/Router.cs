@@ -26,6 +26,7 @@ namespace OBREVEL {
                     case EventName.EntranceToGameLevel: navigateTo(new GameLevelPage()); break;
                     case EventName.EntranceToProgram: navigateTo(new ProgramPage()); break;
                     case EventName.EntranceToCommandPad: navigateTo(new CommandPadPage()); break;
+                    case EventName.EnterSetting: navigateTo(new SettingPage()); break;
                     case EventName.GameLevelToGame: navigateTo(new GamePage { level = (int)routeEvent.message.Value }); break;
                 }
             });

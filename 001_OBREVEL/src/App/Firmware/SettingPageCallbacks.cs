@@ -73,7 +73,7 @@ namespace App.Firmware
 
             switch (name)
             {
-                case EventName.UPDATE_DONE:
+                case EventName.UPDATE_SUCCESS:
                     page.log.Invoke("升级成功");
                     CrossHud.Current.Dismiss();
                     _ = SuccessAlertDelay(page);
@@ -91,7 +91,7 @@ namespace App.Firmware
                     CrossHud.Current.Show(string.Format("{0} {1}%", I18n.FirmwareUpdateProgressMsg, progress.Item1),
                                           progress.Item2, MaskType.Clear);
                     return;
-                case EventName.UPDATE_FIRMWARE:
+                case EventName.UPDATE_START:
                     page.log.Invoke("升级开始");
                     CrossHud.Current.Show(I18n.FirmwareUpdateProgressMsg, maskType: MaskType.Clear);
                     return;
@@ -152,7 +152,7 @@ namespace App.Firmware
             string text;
             try
             {
-                text = new WebClient().DownloadString("https://firmware.example/app/firmware/at66/firmware.json");
+                text = new WebClient().DownloadString(SettingPage.FirmwareServer + "firmware.json");
             }
             catch (Exception error)
             {
