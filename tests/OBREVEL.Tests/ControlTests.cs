@@ -48,7 +48,10 @@ namespace OBREVEL.Tests
             AndroidPlatform.WaitIdle();
         }
 
-        byte[] NextFlight()
+        byte[] NextFlight() => NextFlight(drone);
+
+        /// Waits for a flight packet sent after this call, and gives it.
+        internal static byte[] NextFlight(SimulatedDrone drone)
         {
             var seen = drone.Flights.Length;
             WaitUntil(() => drone.Flights.Length > seen + 1, "a new flight packet");

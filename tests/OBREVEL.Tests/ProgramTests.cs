@@ -30,12 +30,7 @@ namespace OBREVEL.Tests
 
         public void Dispose() => StartedApp.Home();
 
-        byte[] NextFlight()
-        {
-            var seen = drone.Flights.Length;
-            WaitUntil(() => drone.Flights.Length > seen + 1, "a new flight packet");
-            return drone.Flights.Last();
-        }
+        byte[] NextFlight() => ControlTests.NextFlight(drone);
 
         string ScriptAfter(int seen, string function)
         {
