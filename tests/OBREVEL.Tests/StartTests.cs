@@ -29,6 +29,25 @@ namespace OBREVEL.Tests
 
             StartedApp.Publish(EventName.LevelPassed);
             Assert.IsType<EntrancePage>(StartedApp.Screen);
+
+            var pages = new (EventName, object, System.Type)[]
+            {
+                (EventName.EntranceToControl, null, typeof(ControlPage)),
+                (EventName.EntranceToGameLevel, null, typeof(GameLevelPage)),
+                (EventName.GameLevelToGame, 3, typeof(GamePage)),
+                (EventName.EntranceToProgram, null, typeof(ProgramPage)),
+                (EventName.EntranceToCommandPad, null, typeof(CommandPadPage)),
+                (EventName.EnterSetting, null, typeof(SettingPage)),
+            };
+            foreach (var (name, message, page) in pages)
+            {
+                StartedApp.Publish(name, message);
+                var shown = StartedApp.Screen;
+                Assert.IsType(page, shown);
+                if (shown is GamePage game) Assert.Equal(3, game.level);
+                StartedApp.Publish(EventName.Back);
+                Assert.IsType<EntrancePage>(StartedApp.Screen);
+            }
         }
 
         [Fact]
