@@ -126,7 +126,7 @@ namespace Plugin.BLE.Simulated
                 Add(SimulatedDevice.Create(name));
         }
 
-        public BluetoothState State { get; private set; } = BluetoothState.On;
+        public BluetoothState State => BluetoothState.On;
         public IAdapter Adapter => this;
         public event EventHandler<BluetoothStateChangedArgs> StateChanged;
 
@@ -160,13 +160,6 @@ namespace Plugin.BLE.Simulated
         {
             device.State = DeviceState.Disconnected;
             DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device, ErrorMessage = "connection lost" });
-        }
-
-        public void SetState(BluetoothState state)
-        {
-            var old = State;
-            State = state;
-            StateChanged?.Invoke(this, new BluetoothStateChangedArgs(old, state));
         }
 
         public async Task StartScanningForDevicesAsync()
