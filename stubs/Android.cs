@@ -443,7 +443,7 @@ namespace Xamarin.Forms.Platform.Android
 
         /// As the renderers do on a phone: marks each element on screen as having a platform, without
         /// which Forms neither measures nor lays it out.
-        static void EnablePlatform(Page page)
+        internal static void EnablePlatform(Page page)
         {
             foreach (var element in new VisualElement[] { page }.Concat(Descendants(page)))
                 if (!element.IsPlatformEnabled()) isPlatformEnabled.SetValue(element, true);

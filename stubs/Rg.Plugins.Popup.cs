@@ -59,6 +59,8 @@ namespace Rg.Plugins.Popup.Services
         {
             stack.Add(page);
             page.Parent = Application.Current;
+            // Drawn over the page, so it shows its alerts.
+            Xamarin.Forms.Platform.Android.AndroidPlatform.EnablePlatform(page);
             page.SendAppearing();
             Pushed?.Invoke(this, new PopupNavigationEventArgs(page, animate));
             return Task.CompletedTask;

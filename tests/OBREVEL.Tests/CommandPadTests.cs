@@ -52,7 +52,23 @@ namespace OBREVEL.Tests
             finally { Console.SetError(error); }
             Assert.Contains("PadParser: pad data: 01 02 ff", heard.ToString());
 
+            // A second pad chosen while the first is connected: asked, and on yes swapped.
+            var second = new SimulatedPad("OrderCard-T2");
+            SimulatedRadio.Instance.Add(second);
+            bridge.SendMsgToApp("OPEN_SCANNER", "{}");
+            AndroidPlatform.WaitIdle();
+            scanner = Assert.IsType<PadScanPage>(PopupNavigation.Instance.PopupStack.Last());
+            WaitUntil(() => AndroidPlatform.Invoke(() => ((System.Collections.IList)scanner.padList.ItemsSource).Contains(second)), "the second pad listed");
+            index = AndroidPlatform.Invoke(() => ((System.Collections.IList)scanner.padList.ItemsSource).IndexOf(second));
+            AndroidPlatform.Post(() => scanner.padList.NotifyRowTapped(index, null));
+            WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.DevConnTitle), "the already-connected alert");
+            AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "yes");
+            WaitUntil(() => PopupNavigation.Instance.PopupStack.Count == 0, "the scanner closed");
+            Assert.True(Ble.Current.IsConnected(new[] { "OrderCard-T2" }));
+            Assert.False(Ble.Current.IsConnected(new[] { "OrderCard-T1" }));
+
             SimulatedRadio.Instance.Remove(pad);
+            SimulatedRadio.Instance.Remove(second);
             WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.CommandPadUnconnectedTitle), "the reconnect prompt");
             AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "no");
             StartedApp.Home();

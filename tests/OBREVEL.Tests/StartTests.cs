@@ -4,6 +4,7 @@ using System.Linq;
 using Common.Ble;
 using Plugin.BLE.Simulated;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using static OBREVEL.Tests.TestSupport;
@@ -71,9 +72,25 @@ namespace OBREVEL.Tests
             Assert.True(Ble.Current.IsConnected(new[] { "AT66_PICK" }));
             WaitUntil(() => PlaneInfoViewModel.Current.BleImage == "ble_01.png", "the connected icon");
             Assert.Equal(drone.Id.ToString(), AppRecord.LastDeviceId);
-            Ble.Current.Disconnect(drone);
+
+            // A second drone chosen while the first is connected: asked, and on yes swapped.
+            var second = new SimulatedDevice("AT66_SWAP");
+            SimulatedRadio.Instance.Add(second);
+            StartedApp.Publish(EventName.Back);
+            list = AndroidPlatform.Invoke(() => StartedApp.Screen.FindByName<ListView>("deviceList"));
+            WaitUntil(() => (names = AndroidPlatform.Invoke(() => ((ScanViewModel)list.BindingContext).ScannedDevices.Select(d => d.Name).ToList())).Contains("AT66_SWAP"), "the second drone listed");
+            index = names.IndexOf("AT66_SWAP");
+            AndroidPlatform.Post(() => list.NotifyRowTapped(index, null));
+            WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.AlreadyConnTitle), "the already-connected alert");
+            AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "yes");
+            WaitUntil(() => StartedApp.Screen is ReadPage && Ble.Current.IsConnected(new[] { "AT66_SWAP" }), "the second drone connected");
+            Assert.False(Ble.Current.IsConnected(new[] { "AT66_PICK" }));
+            StartedApp.Publish(EventName.Back);
+            Assert.IsType<ScanPage>(StartedApp.Screen);
+            Ble.Current.Disconnect(second);
             SimulatedRadio.Instance.Remove(drone);
             SimulatedRadio.Instance.Remove(other);
+            SimulatedRadio.Instance.Remove(second);
         }
 
         [Fact]

@@ -72,8 +72,9 @@ namespace OBREVEL
                 Connect(pad);
                 return;
             }
-            // The prompt waits for its answer, so it runs off the UI thread that shows it.
-            FSharpAsync.Start(new PadScanHandlers.ConnectContinuation(this, ble, current, pad).Invoke(null), null);
+            // The prompt waits for its answer, so Delay keeps it off the UI thread that shows it: Start
+            // runs it on a pool thread.
+            FSharpAsync.Start(ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new PadScanHandlers.ConnectContinuation(this, ble, current, pad)), null);
         }
 
         void OnCloseClicked(object sender, EventArgs e)

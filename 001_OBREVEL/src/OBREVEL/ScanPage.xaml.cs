@@ -95,7 +95,7 @@ namespace OBREVEL
             var ff =
                 FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>.FromConverter((_) => 
                 {
-                    // Waits on the main-thread alert with .Result; this lambda runs on a pool thread.
+                    // Waits on the main-thread alert with .Result: Start below runs this on a pool thread.
                     var task = Device.InvokeOnMainThreadAsync(() => DisplayAlert(I18n.AlreadyConnTitle, I18n.AlreadyConnMsg, I18n.Confirm, I18n.Cancel));
                     var r = task.Result;
                     if (r)
@@ -112,9 +112,9 @@ namespace OBREVEL
                         return DefaultAsyncBuilder.Zero();
                     }
                 });
-            // Runs on a pool thread: the prompt is answered on the main thread and, on confirm, the
-            // old device is disconnected and a one-second pause has run.
-            FSharpAsync.Start(ff.Invoke(null), null);
+            // Delay keeps ff off the UI thread: Start runs it on a pool thread, where the prompt is
+            // awaited and, on confirm, the old device is disconnected and a one-second pause has run.
+            FSharpAsync.Start(DefaultAsyncBuilder.Delay(ff), null);
         }
 
         void StartConnect(IDevice dev)

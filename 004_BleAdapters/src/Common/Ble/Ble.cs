@@ -178,15 +178,17 @@ namespace Common.Ble
             Task _ = adapter.StartScanningForDevicesAsync();
         }
         /// <summary>
-        /// Follows a connect that has been started: the connected list now and as it changes,
-        /// ending if nothing is connected within the scan time.
+        /// Follows a connect that has been started: the connected list now and as it changes, until
+        /// a device joins it; then nothing more. It ends only if none joins within the scan time.
         /// </summary>
-        public IObservable<List<IDevice>> Scan()
+        public IObservable<List<IDevice>> Scan() => Observable.Create<List<IDevice>>(o =>
         {
-            var connected = this.OnConnectedDevices.Where(ds => ds.Count > 0);
-            var timeout = Observable.Timer(TimeSpan.FromMilliseconds(adapter.ScanTimeout)).TakeUntil(connected);
-            return this.OnConnectedDevices.TakeUntil(timeout);
-        }
+            var before = this.OnConnectedDevices.Value.ToList();
+            var joined = false;
+            var timeout = Observable.Timer(TimeSpan.FromMilliseconds(adapter.ScanTimeout)).Subscribe(_ => { if (!joined) o.OnCompleted(); });
+            var follow = this.OnConnectedDevices.Subscribe(ds => { if (joined) return; joined = ds.Except(before).Any(); o.OnNext(ds); });
+            return new System.Reactive.Disposables.CompositeDisposable(timeout, follow);
+        });
         public void StopScan()
         {
             Task _ = adapter.StopScanningForDevicesAsync();
