@@ -16,8 +16,9 @@ static class Program
   tap NAME       tap the element named NAME (its x:Name, or the text it shows)
   back           the phone's back button
   answer TEXT    answer the alert on screen (yes/no) or the prompt (the text, or cancel)
-  touch down X Y, touch move X Y, touch up
-                 a finger on the touch area, X and Y in screen points (800 x 450)
+  touch down X Y [N], touch move X Y [N], touch up [N]
+                 finger N (0 when left out) on the touch area, X and Y in screen points
+                 (800 x 450); fingers down together are delivered together
   tilt X Y       tilt the phone: the accelerometer reads X and Y (in g)
   radio add NAME, radio remove NAME, radio lose NAME
                  a simulated peripheral comes into range, goes out of it, or loses its link
@@ -99,21 +100,38 @@ static class Program
         }
     }
 
-    /// A finger on the page's touch grid, delivered to its renderer as Android delivers it, in pixels.
+    /// The fingers down on the touch grid, by number, in pixels.
+    static readonly SortedDictionary<int, (float x, float y)> fingers = new SortedDictionary<int, (float x, float y)>();
+
+    /// A finger (0 unless told) on the page's touch grid, delivered to its renderer as Android
+    /// delivers it, in pixels: the first finger down as Down, a further one as PointerDown, each move
+    /// as one Move holding every finger down, a finger lifted while others stay as PointerUp, the
+    /// last one as Up.
     static void Touch(string[] args)
     {
         var grid = Visible(AndroidPlatform.CurrentPage).OfType<OBREVEL.XGrid>().First();
         var view = AndroidPlatform.RendererOf(grid).NativeView;
-        var action = args[0] switch
-        {
-            "down" => Android.Views.MotionEventActions.Down,
-            "move" => Android.Views.MotionEventActions.Move,
-            "up" => Android.Views.MotionEventActions.Up,
-            _ => throw new InvalidOperationException("touch down|move|up")
-        };
         var scale = (float)Device.Info.ScalingFactor;
-        (float x, float y) = args.Length > 2 ? (float.Parse(args[1]) * scale, float.Parse(args[2]) * scale) : (0f, 0f);
-        view.DispatchTouchEvent(new Android.Views.MotionEvent(action, 0, (0, x, y)));
+        var finger = args.Length == (args[0] == "up" ? 2 : 4) ? int.Parse(args[args.Length - 1]) : 0;
+        Android.Views.MotionEventActions action;
+        switch (args[0])
+        {
+            case "down":
+            case "move":
+                action = args[0] == "move" ? Android.Views.MotionEventActions.Move
+                    : fingers.Count == 0 ? Android.Views.MotionEventActions.Down : Android.Views.MotionEventActions.PointerDown;
+                fingers[finger] = (float.Parse(args[1]) * scale, float.Parse(args[2]) * scale);
+                break;
+            case "up":
+                if (!fingers.ContainsKey(finger)) throw new InvalidOperationException($"finger {finger} is not down");
+                action = fingers.Count > 1 ? Android.Views.MotionEventActions.PointerUp : Android.Views.MotionEventActions.Up;
+                break;
+            default:
+                throw new InvalidOperationException("touch down|move|up");
+        }
+        var pointers = fingers.Select(f => (f.Key, f.Value.x, f.Value.y)).ToArray();
+        if (args[0] == "up") fingers.Remove(finger);
+        view.DispatchTouchEvent(new Android.Views.MotionEvent(action, Array.FindIndex(pointers, p => p.Key == finger), pointers));
     }
 
     /// The web page's script calls the Bridge object the renderer gave it, on the web view's own thread.
