@@ -22,7 +22,7 @@ namespace OBREVEL.Tests
         public void ThePadIsChosenFromTheScannerWrittenToHeardAndMissedWhenGone()
         {
             StartedApp.Home();
-            foreach (var device in Ble.Current.OnConnectedDevices.Value.ToList()) Ble.Current.Disconnect(device);
+            foreach (var device in SimulatedRadio.Instance.InRange) SimulatedRadio.Instance.Remove(device);
             var pad = new SimulatedPad("OrderCard-T1");
             SimulatedRadio.Instance.Add(pad);
             StartedApp.Tap("commandPadButton");
@@ -36,7 +36,7 @@ namespace OBREVEL.Tests
             WaitUntil(() => AndroidPlatform.Invoke(() => ((System.Collections.IList)scanner.padList.ItemsSource).Contains(pad)), "the pad listed");
             var index = AndroidPlatform.Invoke(() => ((System.Collections.IList)scanner.padList.ItemsSource).IndexOf(pad));
             AndroidPlatform.Invoke(() => scanner.padList.NotifyRowTapped(index, null));
-            WaitUntil(() => PopupNavigation.Instance.PopupStack.Count == 0, "the scanner closed");
+            WaitUntil(() => AndroidPlatform.Invoke(() => PopupNavigation.Instance.PopupStack.Count == 0), "the scanner closed");
             WaitUntil(() => web.EvaluatedScripts.LastOrDefault()?.Contains("updatePadConnection('{\"data\":true}')") == true, "the page told");
 
             bridge.SendMsgToApp("TRIAL", "{\"name\":\"forward\",\"values\":\"a5 01 02\"}");
@@ -63,7 +63,7 @@ namespace OBREVEL.Tests
             AndroidPlatform.Post(() => scanner.padList.NotifyRowTapped(index, null));
             WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.DevConnTitle), "the already-connected alert");
             AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "yes");
-            WaitUntil(() => PopupNavigation.Instance.PopupStack.Count == 0, "the scanner closed");
+            WaitUntil(() => AndroidPlatform.Invoke(() => PopupNavigation.Instance.PopupStack.Count == 0), "the scanner closed");
             Assert.True(Ble.Current.IsConnected(new[] { "OrderCard-T2" }));
             Assert.False(Ble.Current.IsConnected(new[] { "OrderCard-T1" }));
 

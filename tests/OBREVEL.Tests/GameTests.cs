@@ -137,7 +137,7 @@ namespace OBREVEL.Tests
 
         class QuickLevel1 : LevelRule1
         {
-            public override long Timeout => 300;
+            public override long Timeout => 1000;
         }
 
         [Fact]
