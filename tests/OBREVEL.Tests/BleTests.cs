@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using BleAdapters;
 using Common.Ble;
+using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.BLE.Simulated;
 using Xunit;
@@ -53,6 +54,26 @@ namespace OBREVEL.Tests
             WaitUntil(() => lost.Contains("AT66_LINK"), "disconnected");
             Assert.Null(Ble.Current.GetConnected(new[] { "AT66_LINK" }));
             SimulatedRadio.Instance.Remove(drone);
+        }
+
+        [Fact]
+        public void AFollowedConnectIsPassedOnOnceEvenWhenItLandedFirst()
+        {
+            var drone = new SimulatedDevice("AT66_FIRST");
+            var later = new SimulatedDevice("AT66_LATER");
+            SimulatedRadio.Instance.Add(drone);
+            SimulatedRadio.Instance.Add(later);
+            Ble.Current.Connect(drone);
+            WaitUntil(() => Ble.Current.IsConnected(new[] { "AT66_FIRST" }), "connected");
+            var passed = new List<List<IDevice>>();
+            using (Ble.Current.Scan().Subscribe(passed.Add))
+            {
+                Ble.Current.Connect(later);
+                WaitUntil(() => Ble.Current.IsConnected(new[] { "AT66_LATER" }), "the later one connected");
+            }
+            Assert.Contains(drone, Assert.Single(passed));
+            SimulatedRadio.Instance.Remove(drone);
+            SimulatedRadio.Instance.Remove(later);
         }
 
         [Fact]

@@ -178,12 +178,13 @@ namespace Common.Ble
             Task _ = adapter.StartScanningForDevicesAsync();
         }
         /// <summary>
-        /// Follows a connect that has been started: the connected list now and as it changes, until
-        /// a device joins it; then nothing more. It ends only if none joins within the scan time.
+        /// Follows the last connect started: the connected list now and as it changes, until it holds
+        /// a device that was not connected when that connect started; then nothing more. It ends
+        /// only if none joins within the scan time.
         /// </summary>
         public IObservable<List<IDevice>> Scan() => Observable.Create<List<IDevice>>(o =>
         {
-            var before = this.OnConnectedDevices.Value.ToList();
+            var before = connectedAtConnect;
             var joined = false;
             var timeout = Observable.Timer(TimeSpan.FromMilliseconds(adapter.ScanTimeout)).Subscribe(_ => { if (!joined) o.OnCompleted(); });
             var follow = this.OnConnectedDevices.Subscribe(ds => { if (joined) return; joined = ds.Except(before).Any(); o.OnNext(ds); });
@@ -193,8 +194,10 @@ namespace Common.Ble
         {
             Task _ = adapter.StopScanningForDevicesAsync();
         }
+        List<IDevice> connectedAtConnect = new List<IDevice>();
         public void Connect(IDevice device)
         {
+            connectedAtConnect = this.OnConnectedDevices.Value;
             Task _ = adapter.ConnectToDeviceAsync(device);
         }
 
