@@ -123,9 +123,9 @@ namespace BleAdapters
 
             public override Unit Invoke(BluetoothStateChangedArgs e)
             {
-                // The old state is formatted into the message. The power on/off line that follows
+                // Both states are formatted into the message. The power on/off line that follows
                 // is based only on NewState.
-                owner.log.Invoke(string.Format("old state: {0}, new state", e.OldState.ToString()));
+                owner.log.Invoke(string.Format("old state: {0}, new state: {1}", e.OldState.ToString(), e.NewState.ToString()));
                 // Any state other than On, including transitional or unknown states, is logged as
                 // power off.
                 if (e.NewState == BluetoothState.On)

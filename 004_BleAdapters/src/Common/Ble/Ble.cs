@@ -95,11 +95,12 @@ namespace Common.Ble
         {
             var devices = this.OnConnectedDevices.Value;
             // The Id check passes on a matching Id, but Remove uses the list's own equality, so
-            // nothing is published unless that succeeds. Unlike AddConnectedDevice, this mutates
-            // the list subscribers already hold and then republishes the same instance.
+            // nothing is published unless that succeeds. Like AddConnectedDevice, it removes from
+            // a copy, so subscribers that kept the previous list never see it change.
+            var rest = devices.ToList();
             if(devices.Any(d => d.Id == dev.Id))
-                if(devices.Remove(dev))
-                    this.OnConnectedDevices.OnNext(devices);
+                if(rest.Remove(dev))
+                    this.OnConnectedDevices.OnNext(rest);
         }
         public FSharpOption<IDevice> GetConnected(string[] prefixes)
         {
