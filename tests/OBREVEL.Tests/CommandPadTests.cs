@@ -44,6 +44,9 @@ namespace OBREVEL.Tests
             System.Threading.Thread.Sleep(150);
             Assert.Equal(10, pad.Write.Written.Count);
             Assert.All(pad.Write.Written, bytes => Assert.Equal(new byte[] { 0xa5, 0x01, 0x02 }, bytes));
+            bridge.SendMsgToApp("TRIAL", "{\"name\":\"forward\",\"values\":\"zz\"}");
+            System.Threading.Thread.Sleep(150);
+            Assert.Equal(10, pad.Write.Written.Count);
 
             var error = Console.Error;
             var heard = new StringWriter();
@@ -70,6 +73,14 @@ namespace OBREVEL.Tests
             SimulatedRadio.Instance.Remove(pad);
             SimulatedRadio.Instance.Remove(second);
             WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.CommandPadUnconnectedTitle), "the reconnect prompt");
+            AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "no");
+
+            // Asked again when the pad, back and connected, goes once more.
+            SimulatedRadio.Instance.Add(pad);
+            Ble.Current.Connect(pad);
+            WaitUntil(() => Ble.Current.IsConnected(new[] { "OrderCard-T1" }), "the pad back");
+            SimulatedRadio.Instance.Remove(pad);
+            WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.CommandPadUnconnectedTitle), "the reconnect prompt again");
             AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "no");
             StartedApp.Home();
         }

@@ -64,7 +64,8 @@ namespace OBREVEL.Tests
             var pad = page.rightPad;
             var centre = AndroidPlatform.Invoke(() => new Point(pad.X + pad.Width / 2, pad.Y + pad.Height / 2));
 
-            Touch(MotionEventActions.Down, centre.X, centre.Y);
+            Touch(MotionEventActions.Down, centre.X - 25, centre.Y + 25);
+            Assert.True(page.sendData.LeftRight < 128 - 25 && page.sendData.FrontBack < 128 - 25);
             Touch(MotionEventActions.Move, centre.X + 25, centre.Y - 25);
 
             Assert.True(page.sendData.LeftRight > 128 + 25 && page.sendData.FrontBack > 128 + 25);
@@ -75,6 +76,29 @@ namespace OBREVEL.Tests
             Touch(MotionEventActions.Up);
             frame = NextFlight();
             Assert.Equal((128, 128), (Value(frame, 5), Value(frame, 7)));
+
+            // The touch area's renderer lets go of a grid that is taken away.
+            AndroidPlatform.Invoke(() =>
+            {
+                var renderer = new Droid.XGridRenderer(AndroidPlatform.Activity);
+                renderer.SetElement(new XGrid());
+                renderer.SetElement(null);
+            });
+        }
+
+        [Fact]
+        public void HeadlessTurnsOffAgainAndTheBleButtonScansOnlyWithNoDroneConnected()
+        {
+            StartedApp.Tap("headlessButton");
+            StartedApp.Tap("headlessButton");
+            Assert.False(page.headlessButton.IsSelected || page.sendData.IsHeadless);
+
+            StartedApp.Tap("bleButton");
+            Assert.IsType<ControlPage>(StartedApp.Screen);
+            Ble.Current.Disconnect(drone);
+            WaitUntil(() => !FlyControl.Current.IsDeviceConnected, "the drone disconnected");
+            StartedApp.Tap("bleButton");
+            Assert.IsType<ScanPage>(StartedApp.Screen);
         }
 
         [Fact]

@@ -50,13 +50,25 @@ namespace OBREVEL.Tests
             TapBox("level2Box");
             Assert.IsType<GameLevelPage>(StartedApp.Screen);
 
+            // A game page left without a run started goes quietly.
+            TapBox("level1Box");
+            WaitUntil(() => StartedApp.Screen is GamePage, "the game page");
+            AndroidPlatform.Invoke(() => ((IPageController)StartedApp.Screen).SendDisappearing());
+            StartedApp.Publish(EventName.Back);
+
             var game = StartLevel1();
+            var onUiThread = new System.Collections.Concurrent.ConcurrentBag<bool>();
+            foreach (var label in new[] { game.historyLabel, game.currentLabel })
+                label.PropertyChanged += (s, e) => { if (e.PropertyName == "Text") onUiThread.Add(AndroidPlatform.IsUiThread); };
             Hold(game.rightPad, 0, -40, 2300);
             Hold(game.rightPad, 0, 40, 2300);
             WaitUntil(() => AndroidPlatform.Invoke(() => game.snackBar.IsVisible), "the snack bar");
 
             Assert.True(AppRecord.GetHistorySpeed(1) >= 4000);
-            Assert.StartsWith("Level 1 passed in ", game.snackMessageLabel.Text);
+            var seconds = (AppRecord.GetHistorySpeed(1) / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+            Assert.Equal($"Level 1 passed in {seconds} s!", game.snackMessageLabel.Text);
+            Assert.Equal(seconds, AndroidPlatform.Invoke(() => game.historyLabel.Text));
+            Assert.All(onUiThread, Assert.True);
             StartedApp.Publish(EventName.Back);
             Assert.Equal(new[] { false, false, true, true }, levels.boxes.Select(b => b.IsLocked));
         }
@@ -108,6 +120,8 @@ namespace OBREVEL.Tests
         {
             var steps = Repeat(15, 0, -90).Concat(Repeat(15, 0, 0)).Concat(Repeat(15, 0, 90)).Concat(Repeat(15, 0, 180));
             Assert.Equal(new[] { "success" }, Run(new LevelRule2(), steps));
+            // Left is 180 degrees, and just past it reads as -175.
+            Assert.Equal(new[] { "success" }, Run(new LevelRule2(), steps.Take(45).Concat(Repeat(15, 0, -175))));
             var rule = new LevelRule2();
             Assert.Empty(Run(rule, Repeat(15, -90, -90)));
             Assert.Equal((1, 0), (rule.step, rule.lWrong));

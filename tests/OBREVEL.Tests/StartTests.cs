@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Common.Ble;
+using Plugin.Hud;
 using Plugin.BLE.Simulated;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -30,6 +31,9 @@ namespace OBREVEL.Tests
 
             StartedApp.Publish(EventName.LevelPassed);
             Assert.IsType<EntrancePage>(StartedApp.Screen);
+
+            PlaneInfo.Current.Battery.OnNext(40);
+            Assert.Equal(40, PlaneInfo.Current.Battery.Value);
 
             var pages = new (EventName, object, System.Type)[]
             {
@@ -87,6 +91,21 @@ namespace OBREVEL.Tests
             Assert.False(Ble.Current.IsConnected(new[] { "AT66_PICK" }));
             StartedApp.Publish(EventName.Back);
             Assert.IsType<ScanPage>(StartedApp.Screen);
+
+            // The first back again, while the second is swapped out: shown once, and no failure told.
+            CrossHud.Current.ShowToast("");
+            index = names.IndexOf("AT66_PICK");
+            AndroidPlatform.Post(() => list.NotifyRowTapped(index, null));
+            WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.AlreadyConnTitle), "the already-connected alert");
+            AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "yes");
+            WaitUntil(() => !Ble.Current.IsConnected(new[] { "AT66_SWAP" }), "the second drone let go");
+            Ble.Current.Connect(second);
+            WaitUntil(() => StartedApp.Screen is ReadPage && Ble.Current.IsConnected(new[] { "AT66_PICK" }), "the first drone connected");
+            AndroidPlatform.WaitIdle();
+            Assert.NotEqual(I18n.ConnFailed, ((ConsoleHud)CrossHud.Current).LastToast);
+            StartedApp.Publish(EventName.Back);
+            Assert.IsType<ScanPage>(StartedApp.Screen);
+            Ble.Current.Disconnect(drone);
             Ble.Current.Disconnect(second);
             SimulatedRadio.Instance.Remove(drone);
             SimulatedRadio.Instance.Remove(other);

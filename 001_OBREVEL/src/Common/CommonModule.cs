@@ -30,7 +30,7 @@ namespace Common
 {
     public static class Util
     {
-        /// A number with two decimals: 12 gives "12.00".
-        public static string Format2Float(int value) => value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+        /// A number with two decimals: 12 gives "12.00", 12.345 gives "12.35".
+        public static string Format2Float(double value) => value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
     }
 }

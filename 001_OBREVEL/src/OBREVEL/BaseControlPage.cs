@@ -145,8 +145,7 @@ namespace OBREVEL
             // Touch ids that go down again are removed first, so a reused id does not keep an old
             // position.
             MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.pf);
-            // This iterates the stored map, not the new points, so new touches only show up once a
-            // move event has added them.
+            // Each new point goes to the pad on its side.
             MapModule
                 .Iterate(FuncConvert.FromAction<string, Point>((id, point) =>
                 {
@@ -163,7 +162,7 @@ namespace OBREVEL
                     this.rightTouch = FSharpOption<IdPoint>.Some(new IdPoint(id, point.X, point.Y));
                     this.rightPad.OnDown(point.X, point.Y);
 
-                }), touchMap);
+                }), args.pf);
         }
 
         public void OnTouchMove(Object sender, XTouchEventArgs args)
@@ -494,8 +493,8 @@ namespace OBREVEL
 
         public void OnBleClicked(Object o, EventArgs e)
         {
-            // The scan screen is opened only when a device is already connected.
-            if(FlyControl.Current.IsDeviceConnected)
+            // The scan screen is opened only when no device is connected.
+            if(!FlyControl.Current.IsDeviceConnected)
             {
                 Common.RxPublisher.Publish(EventName.OpenScan.ToString());
             }

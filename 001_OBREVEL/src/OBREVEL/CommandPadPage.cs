@@ -143,11 +143,13 @@ namespace OBREVEL {
       // Cancels any earlier burst so two trial sends never interleave.
       StopWrite();
       log($"send data {jsonStr}");
+      // Read once here, so a command that is not valid throws to the caller, not on the timer.
+      var bytes = CmdPadSendData.ParseWriteCmd(jsonStr);
 
       // Sends the same bytes 10 times, one every 50 ms, about half a second in all.
       writeDisposable = Observable.Interval(TimeSpan.FromMilliseconds(50f))
         .Take(10).Subscribe(_ => {
-        CommandPadControl.Current.WriteData(CmdPadSendData.ParseWriteCmd(jsonStr));
+        CommandPadControl.Current.WriteData(bytes);
       });
     }
     

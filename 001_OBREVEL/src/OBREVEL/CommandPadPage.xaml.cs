@@ -36,14 +36,15 @@ namespace OBREVEL
             webview.Source = Device.OnPlatform(iOS: "html/padwebview.bundle/en/index.html", Android: "file:///android_asset/en/index.html", WinPhone: "en/index.html");
 
             // These handlers fire for every popup on the shared navigation stack, not only the
-            // scanner, so isShowingScanner follows any push or pop.
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.Pushed += (sender, args) =>
+            // scanner, so isShowingScanner follows any push or pop. They are kept in the fields
+            // that StopListen removes, so the shared stack does not hold on to this page.
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.Pushed += onScanPushed = (sender, args) =>
             {
                 log($"scan pushed");
                 isShowingScanner = true;
             };
 
-            Rg.Plugins.Popup.Services.PopupNavigation.Instance.Popped += (sender, args) =>
+            Rg.Plugins.Popup.Services.PopupNavigation.Instance.Popped += onScanPopped = (sender, args) =>
             {
                 log($"scan popped");
                 isShowingScanner = false;

@@ -40,7 +40,7 @@ namespace OBREVEL
             box.IsLocked = index > AppRecord.LevelPassed;
             var stars = new string('*', starLockStateList.Count(state => state == 0));
             var name = string.Format(I18n.LevelFormat, index + 1);
-            box.LevelText = score > 0 ? $"{name} {Common.Util.Format2Float(score / 1000)}s {stars}" : name;
+            box.LevelText = score > 0 ? $"{name} {Common.Util.Format2Float(score / 1000.0)}s {stars}" : name;
             box.LevelImage = box.IsLocked ? "level_locked.png" : $"level_{index + 1}.png";
         }
 

@@ -71,9 +71,8 @@ namespace OBREVEL
 
         public void DisplayTime()
         {
-            // The stored best time is in milliseconds. Integer division by 1000 cuts it to whole
-            // seconds, so 12345 shows as 12.
-            this.historyLabel.Text = Common.Util.Format2Float(AppRecord.GetHistorySpeed(level) / 1000);
+            // The stored best time is in milliseconds, shown in seconds: 12345 shows as 12.35.
+            this.historyLabel.Text = Common.Util.Format2Float(AppRecord.GetHistorySpeed(level) / 1000.0);
         }
 
         public void StartClicked(Object o, EventArgs e)
@@ -89,8 +88,8 @@ namespace OBREVEL
 
             this.rule = this.getRule();
 
-            // This may run off the main thread. Only the snack bar is marshalled to the UI thread,
-            // while DisplayTime sets a label directly.
+            // This may run off the main thread, so the snack bar and the time are shown on the UI
+            // thread.
             this.rule.OnSuccess = FuncConvert.FromAction<int>((time) =>
             {
                 FlyData.Store.passLevel((FlyState.Level)level, time);
@@ -99,10 +98,9 @@ namespace OBREVEL
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     ShowSnackBar(time);
+                    DisplayTime();
                 });
 
-
-                DisplayTime();
 
                 audioPlayer.Play();
 
@@ -118,8 +116,9 @@ namespace OBREVEL
                 return;
             });
 
-            // The running timer reports milliseconds, and the label shows whole seconds.
-            rule.OnStep = FuncConvert.FromAction<int>(time => this.currentLabel.Text = Common.Util.Format2Float(time / 1000));
+            // The running timer reports milliseconds from the timer thread, and the label shows
+            // seconds.
+            rule.OnStep = FuncConvert.FromAction<int>(time => Device.BeginInvokeOnMainThread(() => this.currentLabel.Text = Common.Util.Format2Float(time / 1000.0)));
             rule.Start(FuncConvert.FromFunc<Microsoft.FSharp.Core.Unit, Tuple<ControlPadInfo, ControlPadInfo>>(_ => Tuple.Create(this.LeftPad.PadInfo, this.RightPad.PadInfo)));
         }
 
@@ -131,7 +130,7 @@ namespace OBREVEL
 
             log.Invoke($"ShowSnackBar: {t}");
 
-            this.snackMessageLabel.Text = String.Format(I18n.Congrats, this.level, Common.Util.Format2Float(t / 1000));
+            this.snackMessageLabel.Text = String.Format(I18n.Congrats, this.level, Common.Util.Format2Float(t / 1000.0));
         }
         public void HideSnackBar()
         {

@@ -198,7 +198,9 @@ namespace OBREVEL
         protected override void OnParentSet()
         {
             log($"on parent set: {Parent}, bar: {Bar}, w: {Width:F6}");
-            // The bar is added before the thumb, so the thumb is drawn above it.
+            // The bar is added before the thumb, so the thumb is drawn above it; a bar moved to a
+            // new parent is not added twice.
+            container.Children.Clear();
             container.Children.Add((View)GetValue(BarProperty));
             container.Children.Add(Thumb);
         }
@@ -268,14 +270,13 @@ namespace OBREVEL
                 xs.ForEach((x) =>
                 {
                     log($"name: {x.Name}");
-                    // Names are read from the first connected device, not from x. Only names with
-                    // exactly one hyphen go on, and the part after it is used. For example, "A-B"
-                    // gives "B".
-                    if (string.IsNullOrEmpty(xs.First().Name))
+                    // Only names with exactly one hyphen go on, and the part after it is used. For
+                    // example, "A-B" gives "B".
+                    if (string.IsNullOrEmpty(x.Name))
                     {
                         return;
                     }
-                    var sp = xs.First().Name.Split('-');
+                    var sp = x.Name.Split('-');
                     if (sp.Length != 2)
                     {
                         return;
@@ -356,7 +357,9 @@ namespace OBREVEL
                 }
 
                 var characteristic = notifyChar.Value;
-                characteristic.ValueUpdated += (sender, args) => OnValueUpdated(args);
+                EventHandler<CharacteristicUpdatedEventArgs> handler = (sender, args) => OnValueUpdated(args);
+                characteristic.ValueUpdated += handler;
+                notifyDisposable = FSharpOption<IDisposable>.Some(System.Reactive.Disposables.Disposable.Create(() => characteristic.ValueUpdated -= handler));
                 // Not awaited; failures to enable notifications are not observed here.
                 Task _ = characteristic.StartUpdatesAsync();
             }

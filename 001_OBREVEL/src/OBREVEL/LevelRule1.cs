@@ -82,10 +82,10 @@ namespace OBREVEL
                     rule.OnSuccess.Invoke((int)((DateTimeOffset.Now
                                                                .ToUnixTimeMilliseconds()) -
                                                 (rule.StartTime)));
+                    return;
                 }
             }
-            // This check also runs on the tick that succeeded, so OnFailed can follow OnSuccess on
-            // the same sample.
+            // The tick that succeeded has returned above, so OnFailed never follows OnSuccess.
             if (rule.lWrong >= rule.wrongAgree || rule.rWrong >= rule.wrongAgree)
             {
                 rule.Stop();

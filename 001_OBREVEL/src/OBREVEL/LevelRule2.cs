@@ -54,6 +54,7 @@ namespace OBREVEL
                         rule.OnSuccess.Invoke((int)((DateTimeOffset.Now
                                                                    .ToUnixTimeMilliseconds()) -
                                                     (rule.StartTime)));
+                        return;
                     }
                 }
             }
@@ -97,10 +98,10 @@ namespace OBREVEL
                 }
             }
             double stepAngle = anAngle;
-            // Near ±180 the angle wraps, so a stick at -179 fails the 180 target even though it is
-            // close.
-            return
-                angle >= (stepAngle - (rule.offset)) && angle <= (stepAngle + (rule.offset));
+            // The distance is taken the short way round, so a stick at -179 is 1 degree from the
+            // 180 target.
+            double distance = Math.Abs(angle - stepAngle) % 360;
+            return Math.Min(distance, 360 - distance) <= rule.offset;
         }
     }
 }

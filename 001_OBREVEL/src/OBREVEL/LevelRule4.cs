@@ -108,6 +108,7 @@ namespace OBREVEL
                     rule.OnSuccess.Invoke((int)((DateTimeOffset.Now
                                                                .ToUnixTimeMilliseconds()) -
                                                 (rule.StartTime)));
+                    return;
                 }
             }
             // A step change clears both miss counts, though an isWrong flagged on the same tick

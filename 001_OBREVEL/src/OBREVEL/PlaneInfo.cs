@@ -15,6 +15,6 @@ namespace OBREVEL
             get => sharedInstance;
         }
 
-        public BehaviorSubject<int> Battery => new BehaviorSubject<int>(0);
+        public BehaviorSubject<int> Battery { get; } = new BehaviorSubject<int>(0);
     }
 }

@@ -125,13 +125,16 @@ namespace OBREVEL
             viewModel.StartConnectAsync();
 
             var ble = Ble.Current;
+            var connected = false;
             // Each scan event checks for a connected device matching scanPrefixes and navigates on
-            // the first match; the completion handler treats a scan that ends with no match as a
-            // failed connect.
+            // the first match only; the completion handler treats a scan that ends with no match as
+            // a failed connect.
             ble.Scan()
                 .Where(_ => ble.GetConnected(scanPrefixes) != null)
+                .Take(1)
                 .Subscribe(_ =>
                 {
+                    connected = true;
                     // Queried again because the filter result is not passed on; Value is read
                     // without a null check.
                     var v = ble.GetConnected(scanPrefixes);
@@ -144,6 +147,7 @@ namespace OBREVEL
                 },
                 () =>
                 {
+                    if (connected) return;
                     CrossHud.Current.Dismiss();
                     CrossHud.Current.ShowToast(I18n.ConnFailed, MaskType.Black, ToastPosition.Bottom, TimeSpan.FromSeconds(1.5), null, null);
                 });

@@ -38,6 +38,7 @@ namespace OBREVEL
             {
                 isRefreshing = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsRefreshing)));
+                ((ScanCommand)RefreshCommand).RaiseCanExecuteChanged();
             }
         }
 

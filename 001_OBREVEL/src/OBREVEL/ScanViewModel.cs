@@ -32,14 +32,11 @@ namespace OBREVEL
             }
 
             /// <summary>
-            /// Handlers are discarded, so bound controls are never told to re-query CanExecute when
-            /// IsRefreshing changes.
+            /// Raised whenever IsRefreshing changes, so bound controls re-query CanExecute.
             /// </summary>
-            public event EventHandler CanExecuteChanged
-            {
-                add { }
-                remove { }
-            }
+            public event EventHandler CanExecuteChanged;
+
+            internal void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private static Action<string> TagLogger(string tag)

@@ -43,13 +43,20 @@ namespace OBREVEL.Droid
                 settings.AllowFileAccessFromFileURLs = false;
                 settings.AllowUniversalAccessFromFileURLs = false;
                 settings.BlockNetworkLoads = false;
-                // Remote debugging of web contents requires API 19 or higher.
+                // Remote debugging of web contents requires API 19 or higher, and is left off in
+                // release builds.
+#if DEBUG
                 if ((int)Build.VERSION.SdkInt >= 19) {
                     AndroidWebView.SetWebContentsDebuggingEnabled(true);
                 }
+#endif
 
                 // The subscription is kept so Dispose can end it; otherwise published scripts
-                // would keep reaching a web view that is gone.
+                // would keep reaching a web view that is gone. One kept from an earlier element
+                // ends here.
+                if (updateDisposable != null) {
+                    updateDisposable.Value.Dispose();
+                }
                 updateDisposable = FSharpOption<IDisposable>.Some(RxPublisher.OnEvent.Subscribe(delegate(RxEvent e) {
                     string name = e.name;
                     FSharpOption<object> message = e.message;

@@ -23,11 +23,11 @@ namespace OBREVEL.Droid
 
         protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Xamarin.Forms.View> e) {
             base.OnElementChanged(e);
-            // The curried printf formats the new element with %s and the control with %O, so
-            // e.NewElement must not be null here or ToString throws.
+            // The curried printf formats the new element with %s and the control with %O; a
+            // removed element (no new one) formats as an empty string.
             log.Invoke(FSharpFunc<string, Android.Views.View>.InvokeFast(
                 PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, FSharpFunc<Android.Views.View, string>>, Unit, string, string>("OnElementChanged %s, control: %O")),
-                e.NewElement.ToString(),
+                e.NewElement?.ToString(),
                 this.Control));
             // The Control check only logs; nothing else depends on a native control existing.
             if (this.Control != null) {
