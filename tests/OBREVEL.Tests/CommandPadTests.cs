@@ -74,6 +74,8 @@ namespace OBREVEL.Tests
             SimulatedRadio.Instance.Remove(second);
             WaitUntil(() => AndroidPlatform.Dialogs.OfType<AlertArguments>().Any(a => a.Title == I18n.CommandPadUnconnectedTitle), "the reconnect prompt");
             AndroidPlatform.Answer(AndroidPlatform.Dialogs.Single(), "no");
+            var asking = typeof(CommandPadPage).GetField("isAsking", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            WaitUntil(() => !(bool)asking.GetValue(page), "the answer taken in");
 
             // Asked again when the pad, back and connected, goes once more.
             SimulatedRadio.Instance.Add(pad);
