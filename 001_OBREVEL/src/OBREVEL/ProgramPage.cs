@@ -237,7 +237,8 @@ namespace OBREVEL
                             invoker.Invoke($"path: {path}, code: {code}");
 
                             // The file is written off the UI thread, and SaveProject is published
-                            // only after the writer is closed, so listeners see the complete file.
+                            // only after the writer is closed, so listeners see the complete file;
+                            // a write that fails is logged.
                             Task task = Task.Run(() =>
                             {
                                 using (StreamWriter streamWriter = File.CreateText(path))
@@ -249,6 +250,7 @@ namespace OBREVEL
                                 RxPublisher.Publish(saveEvent.ToString());
                             }
                             );
+                            Common.Helpers.Async.Start(task);
                             return;
                         }
                     case JsSendName.DELETE_PROJECT:
