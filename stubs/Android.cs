@@ -1,5 +1,5 @@
 // Stand-in for the Android platform (Android.*, Java.*, Xamarin.Forms.Platform.Android, Forms.Init,
-// Popup.Init, Essentials' Platform.Init): just what 002_OBREVEL/src uses, so that MainActivity, the
+// Popup.Init, Essentials' Platform.Init): just what OBREVEL.Droid/src uses, so that MainActivity, the
 // renderers, JsBridge and the touch bindings compile and run without a phone. The screen itself is
 // AndroidPlatform (Xamarin.Forms.Platform.Android): the UI thread, the renderers of the pages shown,
 // and the alerts and prompts waiting for an answer. The web view records the page it loads and the
