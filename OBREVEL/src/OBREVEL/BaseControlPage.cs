@@ -144,7 +144,7 @@ namespace OBREVEL
             double scale = string.Equals(Device.RuntimePlatform,"iOS") ? 1d : Device.Info.ScalingFactor;
             // Touch ids that go down again are removed first, so a reused id does not keep an old
             // position.
-            MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.pf);
+            MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.Touches);
             // Each new point goes to the pad on its side.
             MapModule
                 .Iterate(FuncConvert.FromAction<string, Point>((id, point) =>
@@ -162,7 +162,7 @@ namespace OBREVEL
                     this.rightTouch = FSharpOption<IdPoint>.Some(new IdPoint(id, point.X, point.Y));
                     this.rightPad.OnDown(point.X, point.Y);
 
-                }), args.pf);
+                }), args.Touches);
         }
 
         public void OnTouchMove(Object sender, XTouchEventArgs args)
@@ -189,14 +189,14 @@ namespace OBREVEL
                     this.rightTouch = FSharpOption<IdPoint>.Some(new IdPoint(id, point.X, point.Y));
                     this.rightPad.OnMove(point.X, point.Y);
                 }),
-                args.pf);
+                args.Touches);
         }
 
         public void OnTouchUp(Object sender, XTouchEventArgs args)
         {
             // Lifting one finger only drops that id; the pads keep their values until the touch
             // sequence ends.
-            MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.pf);
+            MapModule.Iterate(FuncConvert.FromAction<string, Point>((id, point) => { this.touchMap = MapModule.Remove(id, this.touchMap); }), args.Touches);
         }
 
         /// <summary>

@@ -3,19 +3,19 @@ using Xamarin.Forms;
 
 namespace OBREVEL
 {
-    /// A pad's reading as the level rules sample it: qc is the angle in degrees, qd the distance
-    /// from the centre as a share of the radius.
+    /// A pad's reading as the level rules sample it: its angle in degrees, and its distance from the
+    /// centre as a share of the radius.
     public class ControlPadInfo
     {
-        public readonly double qc;
-        public readonly double qd;
+        public readonly double Angle;
+        public readonly double Ratio;
         public readonly double RatioX;
         public readonly double RatioY;
 
         public ControlPadInfo(double angle, double ratio, double ratioX, double ratioY)
         {
-            qc = angle;
-            qd = ratio;
+            Angle = angle;
+            Ratio = ratio;
             RatioX = ratioX;
             RatioY = ratioY;
         }
@@ -63,7 +63,7 @@ namespace OBREVEL
     public static class ViewExtensions
     {
         /// Lays a view of a seek bar out across the bar: filling its width, its height, or neither.
-        public static void ss(this View view, bool fillHeight, bool fillWidth)
+        public static void SetFill(this View view, bool fillHeight, bool fillWidth)
         {
             AbsoluteLayout.SetLayoutFlags(view, (fillWidth ? AbsoluteLayoutFlags.WidthProportional : AbsoluteLayoutFlags.None)
                                                 | (fillHeight ? AbsoluteLayoutFlags.HeightProportional : AbsoluteLayoutFlags.None));

@@ -177,8 +177,8 @@ namespace OBREVEL
         {
             if (Orientation == SeekBarOrientation.Horizontal)
             {
-                Bar.ss(false, true);
-                Thumb.ss(false, true);
+                Bar.SetFill(false, true);
+                Thumb.SetFill(false, true);
                 // Travel excludes the thumb's own width, so the thumb stays inside. For example,
                 // width 200, thumb 20 and Pos 0.5 give 90.
                 var targetWidth = (Width - Thumb.Width);
@@ -186,8 +186,8 @@ namespace OBREVEL
             }
             else
             {
-                Bar.ss(true, false);
-                Thumb.ss(true, false);
+                Bar.SetFill(true, false);
+                Thumb.SetFill(true, false);
                 // Inverted so Min sits at the bottom. For example, height 200, thumb 20 and Pos
                 // 0.25 give 180 - 45 = 135.
                 var targetHeight = (Height - Thumb.Height);

@@ -29,8 +29,8 @@ namespace OBREVEL
             // taken as lAngle.
             ControlPadInfo leftPadInfo = padInfos.Item2;
             ControlPadInfo rightPadInfo = padInfos.Item1;
-            double lAngle = rightPadInfo.qc;
-            double rAngle = leftPadInfo.qc;
+            double lAngle = rightPadInfo.Angle;
+            double rAngle = leftPadInfo.Angle;
             // Any angle other than exactly 0 counts against the left stick, so that stick must
             // stay centred.
             if (Math.Abs(lAngle) > 0)

@@ -29,8 +29,8 @@ namespace OBREVEL
             LevelRule2 rule = this;
             ControlPadInfo leftPadInfo = padInfos.Item2;
             ControlPadInfo rightPadInfo = padInfos.Item1;
-            double lAngle = rightPadInfo.qc;
-            double rAngle = leftPadInfo.qc;
+            double lAngle = rightPadInfo.Angle;
+            double rAngle = leftPadInfo.Angle;
             // Only positive angles count as left misses, so a stick held upward (negative angle)
             // passes.
             if (lAngle > 0)

@@ -27,9 +27,9 @@ namespace OBREVEL
             LevelRule3 rule = this;
             ControlPadInfo leftPadInfo = padInfos.Item2;
             ControlPadInfo rightPadInfo = padInfos.Item1;
-            double lAngle = rightPadInfo.qc;
-            double lDistance = rightPadInfo.qd;
-            double rAngle = leftPadInfo.qc;
+            double lAngle = rightPadInfo.Angle;
+            double lDistance = rightPadInfo.Ratio;
+            double rAngle = leftPadInfo.Angle;
             // Comparing with Math.Abs folds up and down into one value, so only the horizontal
             // direction is tested.
             double anAngle = Math.Abs(lAngle);

@@ -28,9 +28,9 @@ namespace OBREVEL
             LevelRule4 rule = this;
             ControlPadInfo leftPadInfo = padInfos.Item2;
             ControlPadInfo rightPadInfo = padInfos.Item1;
-            double lAngle = rightPadInfo.qc;
-            double lDistance = rightPadInfo.qd;
-            double rAngle = leftPadInfo.qc;
+            double lAngle = rightPadInfo.Angle;
+            double lDistance = rightPadInfo.Ratio;
+            double rAngle = leftPadInfo.Angle;
             double anAngle = Math.Abs(lAngle);
             bool isWrong = false;
             if (lDistance >= rule.minLen)

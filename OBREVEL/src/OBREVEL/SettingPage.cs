@@ -122,12 +122,12 @@ namespace OBREVEL
     public static class BleHelper
     {
         /// The devices connected now.
-        public static List<IDevice> sz(Ble ble) => ble.OnConnectedDevices.Value;
+        public static List<IDevice> ConnectedDevices(Ble ble) => ble.OnConnectedDevices.Value;
 
         /// How the connected drone is shown: the name given to it here, else its own.
-        public static string tc(Ble ble)
+        public static string DroneDisplayName(Ble ble)
         {
-            var device = ble.GetConnected(AppConfig.BLE_DEVICE_PREFIXES)?.Value ?? sz(ble)[0];
+            var device = ble.GetConnected(AppConfig.BLE_DEVICE_PREFIXES)?.Value ?? ConnectedDevices(ble)[0];
             var newName = AppRecord.GetDroneNewName(device.Id.ToString());
             return newName == "" ? device.Name : newName;
         }

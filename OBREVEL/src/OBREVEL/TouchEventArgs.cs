@@ -7,9 +7,9 @@ namespace OBREVEL
     /// The touches of one XGrid event, by touch id.
     public class XTouchEventArgs : EventArgs
     {
-        public readonly FSharpMap<string, Point> pf;
+        public readonly FSharpMap<string, Point> Touches;
 
-        public XTouchEventArgs(FSharpMap<string, Point> pf) => this.pf = pf;
+        public XTouchEventArgs(FSharpMap<string, Point> touches) => Touches = touches;
     }
 
     /// Where a control pad's stick stands: its angle, its offset on each axis as a share of the

@@ -48,9 +48,9 @@ namespace App.Firmware
         {
             // Shows the connected device's label whenever the device list is non-empty, otherwise
             // the unconnected text.
-            if (BleHelper.sz(ble).Count > 0)
+            if (BleHelper.ConnectedDevices(ble).Count > 0)
             {
-                page.viewModel.UpdateConnection(BleHelper.tc(ble));
+                page.viewModel.UpdateConnection(BleHelper.DroneDisplayName(ble));
                 return;
             }
             page.viewModel.UpdateConnection(I18n.Unconnected);
@@ -132,7 +132,7 @@ namespace App.Firmware
 
         internal static void DeviceNameHandler(SettingPage page, string s)
         {
-            List<IDevice> devices = BleHelper.sz(Common.Ble.Ble.Current);
+            List<IDevice> devices = BleHelper.ConnectedDevices(Common.Ble.Ble.Current);
 
             page.log.Invoke("drone new name: " + s);
 

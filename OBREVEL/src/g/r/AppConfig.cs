@@ -11,28 +11,28 @@ namespace g.r
         /// <summary>
         /// Device names to look for when scanning.
         /// </summary>
-        internal static readonly string[] SupportedNames = new string[]
+        internal static readonly string[] DroneNames = new string[]
         {
             "APEX_UART",
             "AT66"
         };
 
-        internal static readonly string[] FeatureNames = new string[]
+        internal static readonly string[] PadNames = new string[]
         {
             "OrderCard"
         };
 
-        internal static readonly FSharpFunc<string, bool> NameValidator = new OBREVEL.AppConfig.nx();
-        internal static readonly FSharpFunc<string, bool> ValueValidator = new OBREVEL.AppConfig.ny();
+        internal static readonly FSharpFunc<string, bool> IsDroneName = new OBREVEL.AppConfig.DroneNameMatcher();
+        internal static readonly FSharpFunc<string, bool> IsPadName = new OBREVEL.AppConfig.PadNameMatcher();
 
         /// <summary>
-        /// Service identifiers built from short hex codes by MakeGuid.
+        /// The drone's service and its write and notify characteristics, built from short hex codes by MakeGuid.
         /// </summary>
-        internal static readonly Guid ServiceIdA = OBREVEL.AppConfig.MakeGuid("AE00");
+        internal static readonly Guid ServiceId = OBREVEL.AppConfig.MakeGuid("AE00");
 
-        internal static readonly Guid ServiceIdB = OBREVEL.AppConfig.MakeGuid("AE01");
+        internal static readonly Guid WriteCharId = OBREVEL.AppConfig.MakeGuid("AE01");
 
-        internal static readonly Guid ServiceIdC = OBREVEL.AppConfig.MakeGuid("AE02");
+        internal static readonly Guid NotifyCharId = OBREVEL.AppConfig.MakeGuid("AE02");
 
         internal static int Counter;
     }

@@ -12,9 +12,9 @@ namespace com.apex.device.at66
     /// The drone's Bluetooth ids and what is known of the connected drone.
     public static class DronInfo
     {
-        public static readonly Guid KServiceId = g.r.AppConfig.ServiceIdA;
-        public static readonly Guid KWriteCharId = g.r.AppConfig.ServiceIdB;
-        public static readonly Guid KNotifyCharId = g.r.AppConfig.ServiceIdC;
+        public static readonly Guid KServiceId = g.r.AppConfig.ServiceId;
+        public static readonly Guid KWriteCharId = g.r.AppConfig.WriteCharId;
+        public static readonly Guid KNotifyCharId = g.r.AppConfig.NotifyCharId;
 
         public static string Name { get; private set; }
         public static ICharacteristic WriteChar { get; private set; }
