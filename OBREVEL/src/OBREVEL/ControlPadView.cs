@@ -68,7 +68,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double Radius
         {
             get
@@ -79,7 +78,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; Image)] </summary>
         public Image Rocker
         {
             get
@@ -88,8 +86,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(float -&gt; float -&gt; float -&gt; float -&gt;
-        /// float -&gt; unit)] </summary>
         public void PadMove(double angle, double ratioX, double ratioY, double ratioDistance,
                             double distance)
         {
@@ -98,7 +94,6 @@ namespace OBREVEL
                                                                ratioDistance, distance));
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; Point)] </summary>
         public Point Center
         {
             get
@@ -107,7 +102,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; Point)] </summary>
         public Point RockerCenter
         {
             get
@@ -120,7 +114,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; Point)] </summary>
         public Point RockerCenterRel
         {
             get
@@ -137,7 +130,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; unit)] </summary>
         public void CircleConstraint()
         {
             // Clamps the rocker centre to the pad circle, then stores and raises the clamped
@@ -187,7 +179,6 @@ namespace OBREVEL
                          view.padDistance);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(float option) -&gt; (float option) -&gt; unit] </summary>
         public void MoveTo([OptionalArgument] FSharpOption<double> x, [OptionalArgument] FSharpOption<double> y)
         {
             ControlPadView view = this;
@@ -199,7 +190,6 @@ namespace OBREVEL
             view.CircleConstraint();
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(Point -&gt; unit)] </summary>
         public void MoveTo(Point point)
         {
             ControlPadView view = this;
@@ -210,7 +200,6 @@ namespace OBREVEL
             view.MoveTo(someX, someY);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(Point -&gt; unit)] </summary>
         public void Move(Point point)
         {
             ControlPadView view = this;
@@ -221,7 +210,6 @@ namespace OBREVEL
             view.Move(someX, someY);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(float option) -&gt; (float option) -&gt; unit] </summary>
         public void Move([OptionalArgument] FSharpOption<double> x, [OptionalArgument] FSharpOption<double> y)
         {
             ControlPadView view = this;
@@ -233,7 +221,6 @@ namespace OBREVEL
             view.MoveTo(target);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(float option) -&gt; (float option) -&gt; unit] </summary>
         public void MoveCenterTo([OptionalArgument] FSharpOption<double> x, [OptionalArgument] FSharpOption<double> y)
         {
             ControlPadView view = this;
@@ -250,7 +237,6 @@ namespace OBREVEL
             view.MoveTo(target);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(Point -&gt; unit)] </summary>
         public void MoveCenterTo(Point point)
         {
             ControlPadView view = this;
@@ -261,7 +247,6 @@ namespace OBREVEL
             view.MoveCenterTo(someX, someY);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; unit)] </summary>
         public void Reset()
         {
             ControlPadView view = this;
@@ -271,7 +256,6 @@ namespace OBREVEL
             view.MoveCenterTo(x, y);
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double PadAngle
         {
             get
@@ -280,7 +264,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double PadRatio
         {
             get
@@ -289,7 +272,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double PadRatioX
         {
             get
@@ -298,7 +280,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double PadRatioY
         {
             get
@@ -307,7 +288,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; float)] </summary>
         public double PadDistance
         {
             get
@@ -316,7 +296,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.ControlPadView：(unit -&gt; ControlPadInfo)] </summary>
         public ControlPadInfo PadInfo
         {
             get

@@ -27,7 +27,6 @@ namespace OBREVEL
             checkInterval = 100;
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：(int -&gt; unit)] </summary>
         public FSharpFunc<int, Unit> OnSuccess
         {
             get
@@ -40,7 +39,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：(string -&gt; unit)] </summary>
         public FSharpFunc<string, Unit> OnFailed
         {
             get
@@ -67,7 +65,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：(unit -&gt; long)] </summary>
         public virtual long Timeout
         {
             get
@@ -85,11 +82,8 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：abstract Prepare: long -&gt; unit] </summary>
         public abstract void Prepare(long millis);
 
-        /// <summary>[Signature: OBREVEL.LevelRule：abstract Check: (long * (ControlPadInfo *
-        /// ControlPadInfo)) -&gt; unit] </summary>
         public abstract void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos);
 
         /// <summary>
@@ -126,7 +120,6 @@ namespace OBREVEL
                         () => rule.OnFailed.Invoke(null)));
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
         public void Stop()
         {
             LevelRule rule = this;
@@ -138,7 +131,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; int] </summary>
         public int CheckInterval
         {
             get
@@ -147,7 +139,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; long] </summary>
         public long StartTime
         {
             get
@@ -156,7 +147,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule：unit -&gt; unit] </summary>
         public void StepPrompt()
         {
             Util.Vibrate(FSharpOption<int>.Some(100));

@@ -20,8 +20,6 @@ namespace OBREVEL
         internal int timeStep1;
         internal int numStep1;
 
-        /// <summary>[Signature: OBREVEL.LevelRule1：(long -&gt; Tuple-
-        /// 2[OBREVEL.ControlPadInfo,OBREVEL.ControlPadInfo] -&gt; unit)] </summary>
         public override void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos)
         {
             LevelRule1 rule = this;

@@ -22,8 +22,6 @@ namespace OBREVEL
         internal int timeStep3;
         internal int numStep3;
 
-        /// <summary>[Signature: OBREVEL.LevelRule2：(long -&gt; Tuple-
-        /// 2[OBREVEL.ControlPadInfo,OBREVEL.ControlPadInfo] -&gt; unit)] </summary>
         public override void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos)
         {
             LevelRule2 rule = this;
@@ -69,7 +67,6 @@ namespace OBREVEL
             }
         }
 
-        /// <summary>[Signature: OBREVEL.LevelRule2：float -&gt; bool] </summary>
         public bool CheckAngle(double angle)
         {
             LevelRule2 rule = this;

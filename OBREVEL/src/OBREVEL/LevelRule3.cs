@@ -20,8 +20,6 @@ namespace OBREVEL
         internal int timeStep;
         internal int numStep;
 
-        /// <summary>[Signature: OBREVEL.LevelRule3：(long -&gt; Tuple-
-        /// 2[OBREVEL.ControlPadInfo,OBREVEL.ControlPadInfo] -&gt; unit)] </summary>
         public override void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos)
         {
             LevelRule3 rule = this;

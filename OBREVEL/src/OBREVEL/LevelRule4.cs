@@ -21,8 +21,6 @@ namespace OBREVEL
         internal int numStep;
         internal bool turnLeft;
 
-        /// <summary>[Signature: OBREVEL.LevelRule4：(long -&gt; Tuple-
-        /// 2[OBREVEL.ControlPadInfo,OBREVEL.ControlPadInfo] -&gt; unit)] </summary>
         public override void Check(long millis, Tuple<ControlPadInfo, ControlPadInfo> padInfos)
         {
             LevelRule4 rule = this;
