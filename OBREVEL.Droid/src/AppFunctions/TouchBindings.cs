@@ -61,9 +61,9 @@ namespace AppFunctions
 			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
 			public FSharpFunc<object, FSharpFunc<global::Android.Views.View.TouchEventArgs, Unit>> callback;
 
-			internal void Invoke(object delegateArg0, global::Android.Views.View.TouchEventArgs delegateArg1) {
+			internal void Invoke(object sender, global::Android.Views.View.TouchEventArgs args) {
 				// Passes the sender and the args in one call to the curried F# callback.
-				FSharpFunc<object, global::Android.Views.View.TouchEventArgs>.InvokeFast<Unit>(callback, delegateArg0, delegateArg1);
+				FSharpFunc<object, global::Android.Views.View.TouchEventArgs>.InvokeFast<Unit>(callback, sender, args);
 			}
 		}
 		[global::System.Serializable]
@@ -103,7 +103,7 @@ namespace AppFunctions
 					pointerId = motionEvent.GetPointerId(motionEvent.ActionIndex);
 					key = pointerId.ToString();
 					// GetX/GetY with no index read pointer 0, which on Down is the only finger.
-					global::Xamarin.Forms.Point position = new global::Xamarin.Forms.Point((double)motionEvent.GetX(), (double)motionEvent.GetY());
+					global::Xamarin.Forms.Point position = new global::Xamarin.Forms.Point(motionEvent.GetX(), motionEvent.GetY());
 					touchMap.contents = MapModule.Add<string, global::Xamarin.Forms.Point>(key, position, touchMap.contents);
 					grid.TouchDown(touchMap.contents);
 					return null;
@@ -122,7 +122,7 @@ namespace AppFunctions
 						key = pointerId.ToString();
 						coords = new global::Android.Views.MotionEvent.PointerCoords();
 						motionEvent.GetPointerCoords(index, coords);
-						touchMap.contents = MapModule.Add<string, global::Xamarin.Forms.Point>(key, new global::Xamarin.Forms.Point((double)coords.X, (double)coords.Y), touchMap.contents);
+						touchMap.contents = MapModule.Add<string, global::Xamarin.Forms.Point>(key, new global::Xamarin.Forms.Point(coords.X, coords.Y), touchMap.contents);
 						// PointerCoords wraps a Java object, so it is disposed each pass rather
 						// than left for the finalizer.
 						coords.Dispose();
@@ -136,7 +136,7 @@ namespace AppFunctions
 						pointerId = motionEvent.GetPointerId(index);
 						coords = new global::Android.Views.MotionEvent.PointerCoords();
 						motionEvent.GetPointerCoords(index, coords);
-						touchMap.contents = MapModule.Add<string, global::Xamarin.Forms.Point>(pointerId.ToString(), new global::Xamarin.Forms.Point((double)coords.X, (double)coords.Y), touchMap.contents);
+						touchMap.contents = MapModule.Add<string, global::Xamarin.Forms.Point>(pointerId.ToString(), new global::Xamarin.Forms.Point(coords.X, coords.Y), touchMap.contents);
 						coords.Dispose();
 					}
 					grid.TouchDown(touchMap.contents);

@@ -76,10 +76,7 @@ namespace OBREVEL
                     if (isConnected)
                     {
                         var dev = ble.GetConnected(AppConfig.BLE_PAD_PREFIXES);
-                        {
-                            var msg = $"program on command pad: {dev}";
-                            log(msg);
-                        };
+                        log($"program on command pad: {dev}");
 
                         if (dev != null )
                         {

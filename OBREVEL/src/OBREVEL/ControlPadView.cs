@@ -60,11 +60,11 @@ namespace OBREVEL
         {
             add
             {
-                ((IDelegateEvent<ControlPadEventHandler>)padMove.Publish).AddHandler(value);
+                padMove.Publish.AddHandler(value);
             }
             remove
             {
-                ((IDelegateEvent<ControlPadEventHandler>)padMove.Publish).RemoveHandler(value);
+                padMove.Publish.RemoveHandler(value);
             }
         }
 
@@ -140,10 +140,8 @@ namespace OBREVEL
             Point rockerCenter = view.RockerCenter;
             double posX = rockerCenter.X;
             double posY = rockerCenter.Y;
-            Point centerForX = view.Center;
-            double controlPadCenterX = centerForX.X;
-            Point centerForY = view.Center;
-            double controlPadCenterY = centerForY.Y;
+            double controlPadCenterX = view.Center.X;
+            double controlPadCenterY = view.Center.Y;
             double x = posX - controlPadCenterX;
             double y = posY - controlPadCenterY;
             // Screen Y grows downward, so a rocker pushed straight up gives -90 degrees and one
@@ -193,21 +191,13 @@ namespace OBREVEL
         public void MoveTo(Point point)
         {
             ControlPadView view = this;
-            double x = point.X;
-            double y = point.Y;
-            FSharpOption<double> someX = FSharpOption<double>.Some(x);
-            FSharpOption<double> someY = FSharpOption<double>.Some(y);
-            view.MoveTo(someX, someY);
+            view.MoveTo(FSharpOption<double>.Some(point.X), FSharpOption<double>.Some(point.Y));
         }
 
         public void Move(Point point)
         {
             ControlPadView view = this;
-            double x = point.X;
-            double y = point.Y;
-            FSharpOption<double> someX = FSharpOption<double>.Some(x);
-            FSharpOption<double> someY = FSharpOption<double>.Some(y);
-            view.Move(someX, someY);
+            view.Move(FSharpOption<double>.Some(point.X), FSharpOption<double>.Some(point.Y));
         }
 
         public void Move([OptionalArgument] FSharpOption<double> x, [OptionalArgument] FSharpOption<double> y)
@@ -240,11 +230,7 @@ namespace OBREVEL
         public void MoveCenterTo(Point point)
         {
             ControlPadView view = this;
-            double x = point.X;
-            double y = point.Y;
-            FSharpOption<double> someX = FSharpOption<double>.Some(x);
-            FSharpOption<double> someY = FSharpOption<double>.Some(y);
-            view.MoveCenterTo(someX, someY);
+            view.MoveCenterTo(FSharpOption<double>.Some(point.X), FSharpOption<double>.Some(point.Y));
         }
 
         public void Reset()

@@ -9,7 +9,7 @@ namespace OBREVEL
         /// </summary>
         public static void PublishEvent<T>(EventName @event, T message)
         {
-            RxPublisher.Publish(@event.ToString(), (object)message);
+            RxPublisher.Publish(@event.ToString(), message);
         }
 
         public static void PublishEvent(EventName @event)

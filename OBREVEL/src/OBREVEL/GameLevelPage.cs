@@ -112,10 +112,9 @@ namespace OBREVEL
 
         public void EnterGame(int index)
         {
-            EventName name = EventName.GameLevelToGame;
             // The chosen level number, 1 to 4, goes with the event so the game page knows which
             // level to open.
-            RxPublisher.Publish(name.ToString(), index);
+            RxPublisher.Publish(EventName.GameLevelToGame.ToString(), index);
         }
 
         internal FSharpList<LevelBoxView> boxes;
@@ -182,8 +181,7 @@ namespace OBREVEL
         /// <param name="e"></param>
         public void Back(Object o, EventArgs e)
         {
-            EventName name = EventName.Back;
-            RxPublisher.Publish(name.ToString());
+            RxPublisher.Publish(EventName.Back.ToString());
         }
 
         /// <summary>
@@ -199,8 +197,7 @@ namespace OBREVEL
                 return;
             }
 
-            EventName name = EventName.OpenScan;
-            RxPublisher.Publish(name.ToString());
+            RxPublisher.Publish(EventName.OpenScan.ToString());
         }
     }
 }

@@ -68,7 +68,7 @@ namespace OBREVEL
             step = step + 1;
             // Fraction of the rate done so far; with step 5 of 10 and rate 1.0, progress is 0.5.
             float progress = (float)((double)step / totalSteps * rate);
-            RxPublisher.Publish(EventName.UPDATE_PROGRESS.ToString(), (object)Tuple.Create((int)(progress * vRate), progress));
+            RxPublisher.Publish(EventName.UPDATE_PROGRESS.ToString(), Tuple.Create((int)(progress * vRate), progress));
         }
 
         private void HandleResponse(byte[] bs)

@@ -46,8 +46,7 @@ namespace OBREVEL
         public void Clicked(Object o, EventArgs e)
         {
             this.log.Invoke("program back clicked");
-            EventName name = EventName.Back;
-            RxPublisher.Publish(name.ToString());
+            RxPublisher.Publish(EventName.Back.ToString());
         }
         /// <summary>
         /// OnAppearing
@@ -110,9 +109,7 @@ namespace OBREVEL
         {
             // Reads the sendData field, the same packet as FlyControl.Current.SendData, which the
             // script commands change.
-            FlySendData data = this.sendData;
-            Dictionary<string, int> map = data.toMap();
-            string json = data.ToJson();
+            string json = this.sendData.ToJson();
             // The JSON is parsed back into an object so CallJsFun serialises it as a nested JSON
             // value instead of as a quoted string.
             object flyData = JsonConvert.DeserializeObject(json);
@@ -126,10 +123,9 @@ namespace OBREVEL
         /// </summary>
         public void StopListen()
         {
-            FSharpOption<CompositeDisposable> value = this.disposeBag;
-            if (value != null)
+            if (this.disposeBag != null)
             {
-                value.Value.Dispose();
+                this.disposeBag.Value.Dispose();
             }
             // Clearing the option makes a second StopListen call a no-op instead of disposing the
             // same bag again.
@@ -153,26 +149,23 @@ namespace OBREVEL
             JsGetName getName = JsGetName.LOAD_PROJECT;
             FlySendData SendData = FlyControl.Current.SendData;
             this.log.Invoke($"parse js send msg to app: {callName}");
-            JsSendName sendKind;
             // Names are matched upper-cased against JsSendName first; a name that parses there
             // never reaches the JsGetName lookup.
             if (Enum.TryParse<JsSendName>(callName.ToUpper(), false, out sendName))
             {
-                sendKind = sendName;
-                switch (sendKind)
+                switch (sendName)
                 {
                     case JsSendName.PROJECT_LOADED:
                         {
                             this.log.Invoke("PROJECT_LOADED +++++++ ~~~~~ ");
                             // Loading the map script runs on the UI thread because this handler
                             // can be called from a background event thread.
-                            Task task = Device.InvokeOnMainThreadAsync(new Action(this.LoadMapScript));
+                            Device.InvokeOnMainThreadAsync(this.LoadMapScript);
                             return;
                         }
                     case JsSendName.GO_BACK:
                         {
-                            EventName name = EventName.Back;
-                            RxPublisher.Publish(name.ToString());
+                            RxPublisher.Publish(EventName.Back.ToString());
                             return;
                         }
                     case JsSendName.SET_FLY_THROTTLE:
@@ -181,38 +174,32 @@ namespace OBREVEL
                             // missing, or is not a number, reading it throws and the value is left
                             // unchanged.
                             this.log.Invoke($"SET_FLY_THROTTLE: {jobject["Value"].Value<int>()}");
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.Throttle = intValue;
+                            SendData.Throttle = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_ROTATION:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.Rotation = intValue;
+                            SendData.Rotation = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_FRONT_BACK:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.FrontBack = intValue;
+                            SendData.FrontBack = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_LEFT_RIGHT:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.LeftRight = intValue;
+                            SendData.LeftRight = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_FRONT_BACK_TUNE:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.FrontBackTune = intValue;
+                            SendData.FrontBackTune = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_LEFT_RIGHT_TUNE:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.LeftRightTune = intValue;
+                            SendData.LeftRightTune = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_FLY_TAKE_OFF:
@@ -233,8 +220,7 @@ namespace OBREVEL
                             string code = jobject["code"].Value<string>();
                             string name = jobject["name"].Value<string>();
                             string path = this.savePath(name);
-                            FSharpFunc<string, Unit> invoker = log;
-                            invoker.Invoke($"path: {path}, code: {code}");
+                            this.log.Invoke($"path: {path}, code: {code}");
 
                             // The file is written off the UI thread, and SaveProject is published
                             // only after the writer is closed, so listeners see the complete file;
@@ -246,8 +232,7 @@ namespace OBREVEL
                                     streamWriter.Write(code);
                                 }
 
-                                EventName saveEvent = EventName.SaveProject;
-                                RxPublisher.Publish(saveEvent.ToString());
+                                RxPublisher.Publish(EventName.SaveProject.ToString());
                             }
                             );
                             Common.Helpers.Async.Start(task);
@@ -269,8 +254,7 @@ namespace OBREVEL
                         }
                     case JsSendName.SET_FLY_TURN_AROUND:
                         {
-                            int intValue = jobject["Value"].Value<int>();
-                            SendData.Rotation = intValue;
+                            SendData.Rotation = jobject["Value"].Value<int>();
                             return;
                         }
                     case JsSendName.SET_CROSS_KEY_DIR:
@@ -323,12 +307,10 @@ namespace OBREVEL
                         return;
                 }
             }
-            JsGetName getKind;
             if (Enum.TryParse<JsGetName>(callName.ToUpper(), false, out getName))
             {
                 this.log.Invoke($"parse js get app msg: {getName}");
-                getKind = getName;
-                switch (getKind)
+                switch (getName)
                 {
                     case JsGetName.LOAD_PROJECT:
                         {
@@ -355,12 +337,9 @@ namespace OBREVEL
                             ProjectFile[] projects = new ProjectFile[files.Length];
                             for (int j = 0; j < projects.Length; j++)
                             {
-                                FileInfo fileInfo = files[j];
-                                ProjectFile projectFile = ProjectFile.Create(fileInfo);
-                                projects[j] = projectFile;
+                                projects[j] = ProjectFile.Create(files[j]);
                             }
-                            FSharpFunc<string, Unit> invoker = log;
-                            invoker.Invoke($"count: {projects.Length}, files: {string.Join(",", projects)}");
+                            this.log.Invoke($"count: {projects.Length}, files: {string.Join(",", projects)}");
                             this.CallJsFun(callback, projects);
                             return;
                         }
@@ -385,8 +364,7 @@ namespace OBREVEL
             // Example: name "load" with args {"code":"x"} gives window.load('{...}'), where the
             // braces hold the serialised CallJsArg.
             string script = $"window.{name}('{json}')";
-            EventName eventName = EventName.ExecuteJs;
-            RxPublisher.Publish(eventName.ToString(), script);
+            RxPublisher.Publish(EventName.ExecuteJs.ToString(), script);
         }
 
         internal string saveDir;
@@ -403,9 +381,8 @@ namespace OBREVEL
             {
                 throw new ArgumentException("project name must be a plain file name", nameof(name));
             }
-            string dir = this.saveDir;
             // Projects are stored as <saveDir>/<name>.sb3.
-            return $"{dir}/{name}.sb3";
+            return $"{this.saveDir}/{name}.sb3";
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace OBREVEL {
         public static void navigateTo(Page page) {
             Common.DLog.TagD("===>", "Router", (String.Format("enter page: {0}", page)));
             // Marshals the push onto the UI thread, so callers on any thread can use this.
-            Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => navigation.PushAsync((Page)page));
+            Xamarin.Forms.Device.InvokeOnMainThreadAsync(() => navigation.PushAsync(page));
         }
 
         /// <summary>

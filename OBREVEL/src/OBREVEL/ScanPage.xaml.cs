@@ -92,19 +92,18 @@ namespace OBREVEL
                 return;
             }
 
-            var ff =
+            var askAndReconnect =
                 FSharpFunc<Microsoft.FSharp.Core.Unit, FSharpAsync<Microsoft.FSharp.Core.Unit>>.FromConverter((_) => 
                 {
                     // Waits on the main-thread alert with .Result: Start below runs this on a pool thread.
                     var task = Device.InvokeOnMainThreadAsync(() => DisplayAlert(I18n.AlreadyConnTitle, I18n.AlreadyConnMsg, I18n.Confirm, I18n.Cancel));
-                    var r = task.Result;
-                    if (r)
+                    if (task.Result)
                     {
                         CrossHud.Current.Show(I18n.Connecting, -1f, MaskType.Gradient, true, null, null, null, null);
                         Ble.Current.Disconnect(viewModel.DevList.Value);
                         // Gives the disconnect one second before the new connect starts.
                         Task.Delay(new TimeSpan(0, 0, 1)).Wait();
-                        var task2 = Device.InvokeOnMainThreadAsync(() => StartConnect(dev));
+                        Device.InvokeOnMainThreadAsync(() => StartConnect(dev));
                         return DefaultAsyncBuilder.Zero();
                     }
                     else
@@ -112,9 +111,9 @@ namespace OBREVEL
                         return DefaultAsyncBuilder.Zero();
                     }
                 });
-            // Delay keeps ff off the UI thread: Start runs it on a pool thread, where the prompt is
+            // Delay keeps askAndReconnect off the UI thread: Start runs it on a pool thread, where the prompt is
             // awaited and, on confirm, the old device is disconnected and a one-second pause has run.
-            FSharpAsync.Start(DefaultAsyncBuilder.Delay(ff), null);
+            FSharpAsync.Start(DefaultAsyncBuilder.Delay(askAndReconnect), null);
         }
 
         void StartConnect(IDevice dev)
@@ -137,8 +136,7 @@ namespace OBREVEL
                     connected = true;
                     // Queried again because the filter result is not passed on; Value is read
                     // without a null check.
-                    var v = ble.GetConnected(scanPrefixes);
-                    log.Invoke($"device connected {v.Value.Name}");
+                    log.Invoke($"device connected {ble.GetConnected(scanPrefixes).Value.Name}");
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         CrossHud.Current.Dismiss();

@@ -41,7 +41,7 @@ namespace OBREVEL
             {
                 if (duration != null)
                 {
-                    Vibration.Vibrate((double)duration.Value);
+                    Vibration.Vibrate(duration.Value);
                 }
                 else
                 {
@@ -127,8 +127,7 @@ namespace OBREVEL
         /// </summary>
         public static byte BitWeightSum<T>(T[] a)
         {
-            var length = a.Length;
-            return AccumulateBitWeights(a, length, a.Length - 1, 0);
+            return AccumulateBitWeights(a, a.Length, a.Length - 1, 0);
         }
 
         public static string FormatText(string x, object[] args) => string.Format(x, args);
@@ -144,8 +143,7 @@ namespace OBREVEL
         /// </summary>
         public static long MillisSince1970()
         {
-            var now = DateTimeOffset.Now;
-            return now.ToUnixTimeMilliseconds();
+            return DateTimeOffset.Now.ToUnixTimeMilliseconds();
         }
     }
 }

@@ -10,8 +10,8 @@ namespace OBREVEL.Droid
     public class HybridWebViewClient : WebViewClient
     {
         // ReSharper disable once RedundantOverriddenMember
-        public override void OnPageFinished(WebView wv, string uri) {
-            base.OnPageFinished(wv, uri);
+        public override void OnPageFinished(WebView view, string uri) {
+            base.OnPageFinished(view, uri);
         }
     }
 }

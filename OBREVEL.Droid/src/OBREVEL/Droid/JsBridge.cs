@@ -58,8 +58,7 @@ namespace OBREVEL.Droid
         [Export("getMsgFromApp")]
         public string GetMsgFromApp(string name) {
             FSharpMap<string, string> jsonMap = new FSharpMap<string, string>(new[] { new Tuple<string, string>("data", name) });
-            string json = JsonConvert.SerializeObject(jsonMap);
-            return json;
+            return JsonConvert.SerializeObject(jsonMap);
         }
         
         [JavascriptInterface]

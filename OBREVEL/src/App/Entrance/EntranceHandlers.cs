@@ -133,8 +133,7 @@ namespace App.Entrance
       internal void Invoke(NavigationEventArgs e)
       {
         this.Page.log.Invoke(PrintfModule.PrintFormatToStringThen<FSharpFunc<Page, string>>(new PrintfFormat<FSharpFunc<Page, string>, Unit, string, string, Page>("entrance popped %O")).Invoke(e.Page));
-        object popped = e.Page;
-        if (popped is EntrancePage)
+        if (e.Page is EntrancePage)
         {
           CheckThis<EntrancePage>(this.PageRef.contents).StopReconnect();
           // Clearing the field after disposing means a second pop of the entrance page cannot
@@ -209,7 +208,7 @@ namespace App.Entrance
       /// </summary>
       internal bool Invoke(List<IDevice> l)
       {
-        return System.Linq.Enumerable.Any<IDevice>((IEnumerable<IDevice>)l, new Func<IDevice, bool>(new DeviceIdMatcher(this.lastGuid).Invoke));
+        return System.Linq.Enumerable.Any<IDevice>(l, new Func<IDevice, bool>(new DeviceIdMatcher(this.lastGuid).Invoke));
       }
 
       public Guid lastGuid;

@@ -141,8 +141,7 @@ namespace App.Firmware
             {
                 // The name is keyed by the first device's Id, so this assumes at least one device
                 // is in the list, and an empty list throws.
-                Guid id = devices[0].Id;
-                Preferences.Set(id.ToString(), s);
+                Preferences.Set(devices[0].Id.ToString(), s);
                 page.viewModel.UpdateConnection(s);
             }
         }
@@ -166,8 +165,7 @@ namespace App.Firmware
             {
                 CrossHud.Current.Dismiss();
 
-                string msg = I18n.FirmwareCheckingFailMsg;
-                CrossHud.Current.ShowToast(msg, MaskType.Black, ToastPosition.Center, TimeSpan.FromSeconds(1.5));
+                CrossHud.Current.ShowToast(I18n.FirmwareCheckingFailMsg, MaskType.Black, ToastPosition.Center, TimeSpan.FromSeconds(1.5));
                 return;
             }
 

@@ -81,8 +81,7 @@ namespace App.PadScan
         // The progress HUD is dismissed before the toast is shown, so only one HUD is visible at a
         // time.
         CrossHud.Current.Dismiss();
-        string message = I18n.Connected;
-        CrossHud.Current.ShowToast(message, (Plugin.Hud.Abstractions.MaskType)1, (Plugin.Hud.Abstractions.ToastPosition)1, new TimeSpan?(TimeSpan.FromSeconds(1.5)), null, null);
+        CrossHud.Current.ShowToast(I18n.Connected, (Plugin.Hud.Abstractions.MaskType)1, (Plugin.Hud.Abstractions.ToastPosition)1, new TimeSpan?(TimeSpan.FromSeconds(1.5)), null, null);
         CheckThis<PadScanPage>(this.Page.@this.contents).Dismiss();
       }
     }
@@ -108,8 +107,7 @@ namespace App.PadScan
       {
         this.Page.log(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("connect error: %s")).Invoke(err.Message));
         CrossHud.Current.Dismiss();
-        string message = I18n.ConnFailed;
-        CrossHud.Current.ShowToast(message, (Plugin.Hud.Abstractions.MaskType)1, (Plugin.Hud.Abstractions.ToastPosition)1, new TimeSpan?(TimeSpan.FromSeconds(1.5)), null, null);
+        CrossHud.Current.ShowToast(I18n.ConnFailed, (Plugin.Hud.Abstractions.MaskType)1, (Plugin.Hud.Abstractions.ToastPosition)1, new TimeSpan?(TimeSpan.FromSeconds(1.5)), null, null);
       }
     }
 
