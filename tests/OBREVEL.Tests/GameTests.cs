@@ -36,11 +36,8 @@ namespace OBREVEL.Tests
             return (GamePage)StartedApp.Screen;
         }
 
-        static void Hold(ControlPadView pad, double x, double y, int ms)
-        {
+        static void Hold(ControlPadView pad, double x, double y) =>
             AndroidPlatform.Invoke(() => pad.MoveCenterTo(FSharpOption<double>.Some(x), FSharpOption<double>.Some(y)));
-            System.Threading.Thread.Sleep(ms);
-        }
 
         [Fact]
         public void PassingLevel1StoresTheTimeAndOpensLevel2()
@@ -60,9 +57,10 @@ namespace OBREVEL.Tests
             var onUiThread = new System.Collections.Concurrent.ConcurrentBag<bool>();
             foreach (var label in new[] { game.historyLabel, game.currentLabel })
                 label.PropertyChanged += (s, e) => { if (e.PropertyName == "Text") onUiThread.Add(AndroidPlatform.IsUiThread); };
-            Hold(game.rightPad, 0, -40, 2300);
-            Hold(game.rightPad, 0, 40, 2300);
-            WaitUntil(() => AndroidPlatform.Invoke(() => game.snackBar.IsVisible), "the snack bar");
+            Hold(game.rightPad, 0, -40);
+            WaitUntil(() => ((LevelRule1)game.rule).step == 1, "level 1's second step", 10);
+            Hold(game.rightPad, 0, 40);
+            WaitUntil(() => AndroidPlatform.Invoke(() => game.snackBar.IsVisible), "the snack bar", 10);
 
             Assert.True(AppRecord.GetHistorySpeed(1) >= 4000);
             var seconds = (AppRecord.GetHistorySpeed(1) / 1000.0).ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
@@ -78,7 +76,7 @@ namespace OBREVEL.Tests
         {
             var game = StartLevel1();
             Assert.False(game.startButton.IsVisible);
-            Hold(game.leftPad, 0, 40, 0);
+            Hold(game.leftPad, 0, 40);
             WaitUntil(() => AndroidPlatform.Invoke(() => game.startButton.IsVisible), "the start button back", 10);
             Assert.Equal(0, AppRecord.GetHistorySpeed(1));
             Assert.False(game.snackBar.IsVisible);
