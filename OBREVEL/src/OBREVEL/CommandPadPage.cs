@@ -58,10 +58,8 @@ namespace OBREVEL {
     }
 
     public void StopListen(){
-      var inst = PopupNavigation.Instance;
-      inst.Popped -= onScanPopped;
-      inst = PopupNavigation.Instance;
-      inst.Pushed -= onScanPushed;
+      PopupNavigation.Instance.Popped -= onScanPopped;
+      PopupNavigation.Instance.Pushed -= onScanPushed;
       disposeBag?.Dispose();
       disposeBag = null;
     }

@@ -87,7 +87,7 @@ namespace App.Firmware
                     // The UPDATE_PROGRESS payload must be an FSharpOption holding a Tuple<int,
                     // float>; Item1 is shown as the percent text and Item2 is passed as the HUD
                     // progress value, so any other payload throws an invalid cast here.
-                    var progress = (Tuple<int, float>)((FSharpOption<object>)e.message).Value;
+                    var progress = (Tuple<int, float>)e.message.Value;
                     CrossHud.Current.Show(string.Format("{0} {1}%", I18n.FirmwareUpdateProgressMsg, progress.Item1),
                                           progress.Item2, MaskType.Clear);
                     return;
